@@ -88,10 +88,10 @@ namespace FenvaVio {
             var board = BoardUrl(r); if (board!="") return board; if (ids.Contains("VEN_8086") || ids.Contains("VID_8087")) return "https://www.intel.com/content/www/us/en/download-center/home.html"; if (ids.Contains("VEN_1022") || ids.Contains("VEN_1002")) return "https://www.amd.com/en/support/download/drivers.html"; return "";
         }
         /// <summary>
-        /// When TestComFactory is set, it replaces real COM creation. The true argument makes an
-        /// unknown ProgID throw instead of returning null.
+        /// When TestComFactory is set, it replaces real COM creation. CreateObject throws for an
+        /// unknown ProgID instead of returning null.
         /// </summary>
-        public static object Com(string name) { return TestComFactory == null ? Activator.CreateInstance(Type.GetTypeFromProgID(name, true)) : TestComFactory(name); }
+        public static object Com(string name) { return TestComFactory == null ? Microsoft.VisualBasic.Interaction.CreateObject(name) : TestComFactory(name); }
         public static List<DriverUpdate> SearchUpdates(Action<string> log) {
             // ResultCode 2 means the search succeeded. Any other code, including 3 (succeeded with
             // errors), stops the run so that a partial offer list is never shown as complete.
@@ -161,7 +161,7 @@ namespace FenvaVio {
         /// number went up. Windows can skip a checkpoint without raising an error, for example
         /// because of its daily limit.
         /// </summary>
-        public static bool Restore(Action<string> log){ string cmd="$ErrorActionPreference='Stop'; try { $before=(Get-ComputerRestorePoint | Measure-Object -Property SequenceNumber -Maximum).Maximum; Checkpoint-Computer -Description 'FenvaVio - before driver changes' -RestorePointType MODIFY_SETTINGS; $after=(Get-ComputerRestorePoint | Measure-Object -Property SequenceNumber -Maximum).Maximum; if($null -eq $after -or $after -eq $before){ throw 'No new restore point was created. System Protection may be disabled or the daily limit may apply.' }; Write-Output 'Restore point created.'; exit 0 } catch { Write-Output $_.Exception.Message; exit 1 }"; int exit; string output=Run(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),@"WindowsPowerShell\v1.0\powershell.exe"), "-NoProfile -NonInteractive -EncodedCommand "+Convert.ToBase64String(Encoding.Unicode.GetBytes(cmd)),300000,out exit); log(output.Trim()); return exit==0; }
+        public static bool Restore(Action<string> log){ string cmd="$ErrorActionPreference='Stop'; try { $before=(Get-ComputerRestorePoint | Measure-Object -Property SequenceNumber -Maximum).Maximum; Checkpoint-Computer -Description 'FenvaVio - before driver changes' -RestorePointType MODIFY_SETTINGS; $after=(Get-ComputerRestorePoint | Measure-Object -Property SequenceNumber -Maximum).Maximum; if($null -eq $after -or $after -eq $before){ throw 'No new restore point was created. System Protection may be disabled or the daily limit may apply.' }; Write-Output 'Restore point created.'; exit 0 } catch { Write-Output $_.Exception.Message; exit 1 }"; int exit; string output=Run(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell","v1.0","powershell.exe"), "-NoProfile -NonInteractive -EncodedCommand "+Convert.ToBase64String(Encoding.Unicode.GetBytes(cmd)),300000,out exit); log(output.Trim()); return exit==0; }
         /// <summary>
         /// Builds from 14393 on use the /add-driver syntax, and older builds use the legacy /i /a
         /// switches.

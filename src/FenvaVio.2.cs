@@ -103,7 +103,7 @@ public static class DriverBackup
         // name such as "a\\..\\b" or "C:x" fails even when it would still resolve inside the
         // folder.
         if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.Split('\\','/').Any(p => p == ".." || p == "." || p == "" || p.Contains(":"))) throw new InvalidDataException("Invalid backup path.");
-        string root = Path.GetFullPath(folder).TrimEnd('\\') + "\\"; string path = Path.GetFullPath(Path.Combine(root, relative));
+        string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; string path = Path.GetFullPath(Path.Combine(root, relative));
         // The root carries a trailing separator, so a sibling folder such as "backup2" never
         // passes the prefix test for "backup".
         if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Backup path leaves its folder.");
@@ -119,7 +119,7 @@ public static class DriverBackup
         // Imports the hardware report first, so a folder without a readable report is never
         // sealed.
         Core.Import(Path.Combine(folder, "hardware-report.json"));
-        var m = new DriverBackupManifest(); string root = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+        var m = new DriverBackupManifest(); string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // The manifest excludes itself, since its own hash cannot be recorded inside it.
         foreach (var file in Files(folder).Where(f => Path.GetFileName(f) != "backup-manifest.json"))
             m.Files.Add(new RescueFile { Name = Path.GetFullPath(file).Substring(root.Length), Bytes = new FileInfo(file).Length, Sha256 = RescueKit.Hash(file), Source = "Exported by Windows" });

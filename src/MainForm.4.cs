@@ -96,12 +96,12 @@ public partial class MainForm:Form{
   f.Shown+=(s,e)=>{details.Select(0,0);details.ScrollToCaret();};return f;}
  /// <summary>
  /// Renders the review dialog off to the side and saves it as an image. DoEvents lets the form
- /// paint before DrawToBitmap captures it. The app at catalog index 4 is shown with fixed sample
+ /// paint before SaveWindow captures the screen. The app at catalog index 4 is shown with fixed sample
  /// details, so the catalog must have at least five entries.
  /// </summary>
  public void SaveAppReviewPreview(string path){using(var f=OptionalAppDialog(AppPackages.Catalog[4],"Name: Microsoft Visual Studio Code\r\nID: Microsoft.VisualStudioCode\r\nVersion: 1.137.0\r\nPublisher: Microsoft Corporation\r\nPublisher URL: https://www.microsoft.com/\r\nLicense: Microsoft Software License Terms\r\nInstaller type: Inno\r\nInstaller source: Microsoft WinGet"))
  {f.StartPosition=FormStartPosition.Manual;f.Location=new Point(0,0);f.Show();Application.DoEvents();
-  using(var shot=new Bitmap(f.Width,f.Height)){f.DrawToBitmap(shot,new Rectangle(0,0,shot.Width,shot.Height));shot.Save(path);}f.Hide();}}
+  SaveWindow(f,path);f.Hide();}}
  /// <summary>
  /// Nothing is installed unless the dialog returns OK; Cancel, Esc and closing the window all
  /// abort.

@@ -263,7 +263,7 @@ namespace FenvaVio
             theme.Apply(this, !demo && ThemeManager.LoadLight(), false);
             themeButton.Text = theme.Light ? "Dark mode" : "Light mode";
         }
-        static Image Asset(string name) {
+        internal static Image Asset(string name) {
             // Copies the image into a new Bitmap because Image.FromStream needs its stream kept
             // open, and this stream is disposed when the using block ends. A missing resource
             // gives null, not an exception.

@@ -113,7 +113,7 @@ namespace FenvaVio
             // inside a PowerShell single-quoted string. The folder is removed only when it is
             // empty, so files left by anything else survive.
             var cleanup = "Start-Sleep -Seconds 3; $target='" + target.Replace("'", "''") + "'; if(Test-Path -LiteralPath $target){Remove-Item -LiteralPath $target -Force}; $folder='" + InstallFolder.Replace("'", "''") + "'; if((Test-Path -LiteralPath $folder) -and @(Get-ChildItem -LiteralPath $folder -Force).Count -eq 0){Remove-Item -LiteralPath $folder}";
-            var powerShell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"WindowsPowerShell\v1.0\powershell.exe");
+            var powerShell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
             // The script goes in as Base64 of UTF-16LE (Encoding.Unicode), which is the encoding
             // -EncodedCommand expects, so quotes and spaces in the paths need no command-line
             // escaping.

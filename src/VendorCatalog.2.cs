@@ -241,5 +241,25 @@ namespace FenvaVio {
             return (string.IsNullOrWhiteSpace(p.BoardProduct) ? 0 : 1) + (string.IsNullOrWhiteSpace(p.BoardManufacturer) ? 0 : 1) +
                 (string.IsNullOrWhiteSpace(p.BoardRevision) ? 0 : 1) + (string.IsNullOrWhiteSpace(p.SystemManufacturer) ? 0 : 1) + (string.IsNullOrWhiteSpace(p.SystemModel) && p.SystemModels == null && p.MachineTypes == null ? 0 : 1);
         }
+
+        /// <summary>
+        /// The built-in catalog loads and validates, Validate refuses a broken package, and Match
+        /// prefers the narrower scope and refuses to choose between two equally narrow matches.
+        /// </summary>
+        public static void SelfTest(Action<bool, string> check) {
+            List<VendorPackage> catalog = Load();
+            check(catalog.Count > 0, "Built-in driver catalog loads and every package validates");
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(VendorPackage)); MemoryStream copy = new MemoryStream();
+            serializer.WriteObject(copy, catalog[0]); copy.Position = 0;
+            VendorPackage broken = (VendorPackage)serializer.ReadObject(copy);
+            broken.Url = broken.Url.Replace("https://", "http://");
+            bool refused = false; try { Validate(broken); } catch (InvalidDataException) { refused = true; }
+            check(refused, "Catalog validation refuses a package that breaks a rule");
+            Func<string, VendorPackage> package = board => new VendorPackage { Id = board ?? "any", HardwareIds = new[] { "PCI\\VEN_10EC&DEV_8168&SUBSYS_00001462" }, BoardProduct = board, BoardManufacturer = board == null ? null : "Vendor", Architecture = "x64", MinWindowsBuild = 19041, MaxWindowsBuild = 26200 };
+            Device device = new Device { ProblemCode = 28, HardwareIds = new[] { "PCI\\VEN_10EC&DEV_8168&SUBSYS_00001462" } };
+            VendorPackage gated = package("Board");
+            check(Match(new[] { package(null), gated }, device, "Board", "Vendor", null, 22631, true) == gated, "Catalog match prefers the package gated to this board");
+            check(Match(new[] { gated, package("Board") }, device, "Board", "Vendor", null, 22631, true) == null, "Catalog match refuses two equally narrow packages");
+        }
     }
 }

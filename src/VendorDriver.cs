@@ -511,7 +511,7 @@ namespace FenvaVio
             return file;
         }
 
-        private static bool ValidSigner(string path, string expectedSigner)
+        internal static bool ValidSigner(string path, string expectedSigner)
         {
             // Keep the path inside a UTF-8 payload. Its value is never interpreted
             // as PowerShell source, so apostrophes, spaces and wildcard characters

@@ -224,4 +224,42 @@ namespace FenvaVio
         /// </summary>
         public string DriverClass = "Net", Title = "Test driver", DriverHardwareID = "PCI\\VEN_1234", EulaText = "Test license";
     }
+    /// <summary>
+    /// The self-test's Windows Update session. It offers Update while OfferPresent is set and
+    /// answers every call Core makes on the session, searcher, downloader and installer. The
+    /// codes are Windows Update result codes (2 succeeded, 3 with errors, 4 failed); Downloads
+    /// and Installs count the calls.
+    /// </summary>
+    public class FakeSession
+    {
+        public int Downloads, Installs, SearchCode = 2, DownloadCode = 2, DownloadOverallCode = 2, InstallCode = 2, InstallOverallCode = 2;
+        public bool OfferPresent = true, RebootBefore;
+        public FakeUpdate Update = new FakeUpdate();
+        public string ClientApplicationID;
+        public bool Online;
+        public object Updates;
+        public int ParentHwnd;
+        public bool AllowSourcePrompts;
+        public bool RebootRequiredBeforeInstallation { get { return RebootBefore; } }
+        public FakeSession CreateUpdateSearcher() { return this; }
+        public FakeSession CreateUpdateDownloader() { return this; }
+        public FakeSession CreateUpdateInstaller() { return this; }
+        public FakeResult Search(string criteria) { var found = new FakeCollection(); if (OfferPresent) found.Add(Update); return new FakeResult { ResultCode = SearchCode, Updates = found }; }
+        public FakeResult Download() { Downloads++; return new FakeResult { ResultCode = DownloadOverallCode, Each = DownloadCode }; }
+        public FakeResult Install() { Installs++; return new FakeResult { ResultCode = InstallOverallCode, Each = InstallCode, RebootRequired = true }; }
+    }
+    public class FakeResult
+    {
+        public int ResultCode, HResult, Each;
+        public bool RebootRequired;
+        public FakeCollection Updates;
+        public FakeResult GetUpdateResult(int index) { return new FakeResult { ResultCode = Each }; }
+    }
+    public class FakeCollection
+    {
+        readonly List<object> items = new List<object>();
+        public int Count { get { return items.Count; } }
+        public object Item(int index) { return items[index]; }
+        public void Add(object update) { items.Add(update); }
+    }
 }

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using FenvaVio;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenvaVio.Tests
+{
+    /// <summary>
+    /// Runs the jobs the way the README start command does: the stand-in environment comes from
+    /// stubs/env.sh (test.sh), and each test gets a fresh copy of a stand-in PC.
+    /// </summary>
+    static class Harness
+    {
+        public static string Root { get { return Environment.GetEnvironmentVariable("FENVAVIO_ROOT"); } }
+        public static string Exe { get { return typeof(MainForm).Assembly.Location; } }
+
+        /// <summary>A fresh copy of stubs/machines/NAME.json becomes the stand-in PC.</summary>
+        public static string Pc(string name = "sample")
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "fenvavio-pc-" + Guid.NewGuid().ToString("N")), file = Path.Combine(folder, "machine.json");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(Root, "stubs", "machines", name + ".json"), file);
+            Environment.SetEnvironmentVariable("FENVAVIO_MACHINE", file);
+            Run(Path.Combine(Root, "stubs", "bin", "restart-windows"), "");
+            return file;
+        }
+
+        public static string Machine() { return File.ReadAllText(Environment.GetEnvironmentVariable("FENVAVIO_MACHINE")); }
+
+        public static int Run(string file, string arguments)
+        {
+            using (var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                p.StandardOutput.ReadToEnd(); p.WaitForExit(); return p.ExitCode;
+            }
+        }
+
+        /// <summary>FenvaVio.exe in its own process, as the start command runs it.</summary>
+        public static int Program(params string[] args) { return Run("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))); }
+
+        public static string Temp(string name) { return Path.Combine(Path.GetTempPath(), "fenvavio-" + Guid.NewGuid().ToString("N") + "-" + name); }
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(target, args);
+        }
+        public static T Field<T>(object target, string name) { return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target); }
+
+        public static IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
+
+        /// <summary>
+        /// Lets the window work until nothing is busy. Every dialog that opens meanwhile is read
+        /// into Dialogs and answered by Answer (default: the first button, OK or Yes).
+        /// </summary>
+        public static void Wait(MainForm form, Func<Form, bool> answer = null, int seconds = 120)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            do { Pump(form, answer); } while ((Field<bool>(form, "busy") || Application.OpenForms.Count > 1) && DateTime.UtcNow < until);
+            Assert.False(Field<bool>(form, "busy"), "The window is still busy");
+        }
+        public static readonly List<string> Dialogs = new List<string>();
+        static void Pump(MainForm form, Func<Form, bool> answer)
+        {
+            Application.DoEvents(); Thread.Sleep(20);
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible && f.Modal).ToList())
+            {
+                Dialogs.Add(dialog.Text + ": " + string.Join(" | ", All(dialog).Where(c => c is Label || c is TextBox).Select(c => c.Text)));
+                dialog.DialogResult = answer == null || answer(dialog) ? (All(dialog).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK) : DialogResult.Cancel;
+            }
+        }
+
+        /// <summary>A shown window of the stand-in PC after its first scan.</summary>
+        public static MainForm Window()
+        {
+            var form = new MainForm(false); form.Show(); Wait(form); return form;
+        }
+    }
+}
