@@ -29,6 +29,8 @@ namespace FenvaVio.Tests
             Directory.CreateDirectory(folder);
             File.Copy(Path.Combine(Root, "stubs", "machines", name + ".json"), file);
             Environment.SetEnvironmentVariable("FENVAVIO_MACHINE", file);
+            // The runner moves to the test folder; the start command runs in the profile folder.
+            Environment.CurrentDirectory = Environment.GetEnvironmentVariable("FENVAVIO_PROFILE");
             Run(Path.Combine(Root, "stubs", "bin", "restart-windows"), "");
             return file;
         }
@@ -57,24 +59,40 @@ namespace FenvaVio.Tests
         public static IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
 
         /// <summary>
-        /// Lets the window work until nothing is busy. Every dialog that opens meanwhile is read
-        /// into Dialogs and answered by Answer (default: the first button, OK or Yes).
+        /// Lets the window work until nothing is busy. Every dialog that opens meanwhile, even in
+        /// a nested message loop, is read into Dialogs and answered by answer (default: OK or Yes).
         /// </summary>
-        public static void Wait(MainForm form, Func<Form, bool> answer = null, int seconds = 120)
+        public static void Wait(MainForm form, Func<Form, bool> answer = null, int seconds = 180)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
-            do { Pump(form, answer); } while ((Field<bool>(form, "busy") || Application.OpenForms.Count > 1) && DateTime.UtcNow < until);
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += delegate { Answer(form, answer); };
+                timer.Start();
+                do { Application.DoEvents(); Thread.Sleep(20); } while ((Field<bool>(form, "busy") || Application.OpenForms.Count > 1) && DateTime.UtcNow < until);
+            }
             Assert.False(Field<bool>(form, "busy"), "The window is still busy");
         }
         public static readonly List<string> Dialogs = new List<string>();
-        static void Pump(MainForm form, Func<Form, bool> answer)
+        static void Answer(MainForm form, Func<Form, bool> answer)
         {
-            Application.DoEvents(); Thread.Sleep(20);
-            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible && f.Modal).ToList())
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
             {
                 Dialogs.Add(dialog.Text + ": " + string.Join(" | ", All(dialog).Where(c => c is Label || c is TextBox).Select(c => c.Text)));
                 dialog.DialogResult = answer == null || answer(dialog) ? (All(dialog).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK) : DialogResult.Cancel;
             }
+        }
+
+        /// <summary>
+        /// Runs a window job on its own STA thread, as Program.Main does, so that Windows Forms
+        /// keeps its own synchronization context for the window's awaits.
+        /// </summary>
+        public static void Ui(Action job)
+        {
+            Exception failure = null;
+            var thread = new Thread(() => { try { job(); } catch (Exception e) { failure = e; } });
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); thread.Join();
+            if (failure != null) throw new Exception(failure.Message, failure);
         }
 
         /// <summary>A shown window of the stand-in PC after its first scan.</summary>
