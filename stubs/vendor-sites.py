@@ -36,6 +36,9 @@ def certificate(host):
 class Site(BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
 
+    def log_message(self, *args):
+        pass
+
     def do_CONNECT(self):
         host = self.path.rsplit(':', 1)[0].lower()
         self.send_response(200, 'Connection established'); self.end_headers(); self.wfile.flush()

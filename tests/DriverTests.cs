@@ -15,12 +15,12 @@ namespace FenvaVio.Tests
             Pc();
             Ui(() => { using (var form = Window())
             {
-                Call(form, "FindDrivers"); Wait(form);
+                Do(form, () => Call(form, "FindDrivers"));
                 var grid = Field<DataGridView>(form, "updates");
                 Assert.Equal(new[] { "Ethernet Controller", "Network Controller" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value));
                 Call(form, "SelectRecommended");
                 Assert.Equal(new object[] { null, true }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value));
-                Call(form, "Apply", true); Wait(form);
+                Do(form, () => Call(form, "Apply", true));
                 var report = Field<HardwareReport>(form, "report");
                 Assert.Equal(0, report.Devices.Single(d => d.Name == "Network Controller").ProblemCode);
                 Assert.Contains("Network Controller: The formerly missing device is now working (driver 3.3.0.908).", Field<TextBox>(form, "logBox").Text);
@@ -31,6 +31,52 @@ namespace FenvaVio.Tests
                 Assert.Equal(28, entry.Before.Devices.Single(d => d.Name == "Network Controller").ProblemCode);
                 Assert.Equal(0, entry.After.Devices.Single(d => d.Name == "Network Controller").ProblemCode);
             } });
+        }
+
+        [Fact]
+        public void PastedOfficialZipInstallsOnTheSelectedDevice()
+        {
+            Pc();
+            Ui(() => { using (var form = Window())
+            {
+                Do(form, () => Call(form, "FindDrivers"));
+                var grid = Field<DataGridView>(form, "updates");
+                grid.CurrentCell = grid.Rows[0].Cells[1];
+                Do(form, () => Call(form, "SelectedDriverSource"), dialog => { foreach (var box in All(dialog).OfType<TextBox>()) box.Text = "https://download.msi.com/dvr_exe/mb/realtek_pcie_2.5g_lan_w11.zip"; return true; });
+                var ethernet = Field<HardwareReport>(form, "report").Devices.Single(d => d.Name == "Ethernet Controller");
+                Assert.Equal(0, ethernet.ProblemCode);
+                Assert.Equal("1125.28.1021.2024", ethernet.Version);
+                Assert.Equal("Installing manufacturer driver for Ethernet Controller", new HistoryStore(HistoryStore.DefaultPath).Load().First().Operation);
+            } });
+        }
+    
+        static Device InstallCatalogPackage(string pc, string package)
+        {
+            Pc(pc); Device device = null;
+            Ui(() => { using (var form = Window())
+            {
+                Do(form, () => Call(form, "FindDrivers"));
+                var grid = Field<DataGridView>(form, "updates");
+                Assert.Equal(package, ((DriverAction)grid.Rows[0].Tag).Vendor.Id);
+                grid.CurrentCell = grid.Rows[0].Cells[1];
+                Do(form, () => Call(form, "SelectedDriverSource"));
+                device = Field<HardwareReport>(form, "report").Devices.Single();
+            } });
+            return device;
+        }
+
+        [Fact]
+        public void AsusCatalogZipInstallsItsInf()
+        {
+            Assert.Equal("1125.27.50.919", InstallCatalogPackage("asus", "asus-realtek-lan-1125.27.50.919-win11").Version);
+        }
+
+        [Fact]
+        public void HpCatalogInstallerRunsAfterItsSignatureIsVerified()
+        {
+            var device = InstallCatalogPackage("hp", "hp-pro-mini-400-g9-intel-ethernet-sp156586");
+            Assert.Equal(0, device.ProblemCode);
+            Assert.Equal("13.0.14.0", device.Version);
         }
     }
 }

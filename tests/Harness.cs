@@ -59,16 +59,18 @@ namespace FenvaVio.Tests
         public static IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
 
         /// <summary>
-        /// Lets the window work until nothing is busy. Every dialog that opens meanwhile, even in
-        /// a nested message loop, is read into Dialogs and answered by answer (default: OK or Yes).
+        /// Runs an action of the window and lets it work until nothing is busy. Every dialog that
+        /// opens meanwhile, even in a nested message loop, is read into Dialogs and answered by
+        /// answer (default: OK or Yes).
         /// </summary>
-        public static void Wait(MainForm form, Func<Form, bool> answer = null, int seconds = 180)
+        public static void Wait(MainForm form) { Do(form, () => { }); }
+        public static void Do(MainForm form, Action action, Func<Form, bool> answer = null)
         {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
+            var until = DateTime.UtcNow.AddSeconds(180);
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 timer.Tick += delegate { Answer(form, answer); };
-                timer.Start();
+                timer.Start(); action();
                 do { Application.DoEvents(); Thread.Sleep(20); } while ((Field<bool>(form, "busy") || Application.OpenForms.Count > 1) && DateTime.UtcNow < until);
             }
             Assert.False(Field<bool>(form, "busy"), "The window is still busy");
@@ -79,20 +81,29 @@ namespace FenvaVio.Tests
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
             {
                 Dialogs.Add(dialog.Text + ": " + string.Join(" | ", All(dialog).Where(c => c is Label || c is TextBox).Select(c => c.Text)));
-                dialog.DialogResult = answer == null || answer(dialog) ? (All(dialog).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK) : DialogResult.Cancel;
+                dialog.DialogResult = answer == null || answer(dialog) ? (dialog.GetType().Name == "MessageBoxForm" || All(dialog).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK) : DialogResult.Cancel;
             }
         }
 
         /// <summary>
-        /// Runs a window job on its own STA thread, as Program.Main does, so that Windows Forms
-        /// keeps its own synchronization context for the window's awaits.
+        /// Runs a window job on the one STA thread of all window jobs, as Program.Main runs the
+        /// window (Mono's Windows Forms serves one UI thread), so that Windows Forms keeps its own
+        /// synchronization context for the window's awaits.
         /// </summary>
         public static void Ui(Action job)
         {
-            Exception failure = null;
-            var thread = new Thread(() => { try { job(); } catch (Exception e) { failure = e; } });
-            thread.SetApartmentState(ApartmentState.STA); thread.Start(); thread.Join();
+            Exception failure = null; var done = new ManualResetEvent(false);
+            jobs.Add(() => { try { job(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
+            done.WaitOne();
             if (failure != null) throw new Exception(failure.Message, failure);
+        }
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> jobs = Start();
+        static System.Collections.Concurrent.BlockingCollection<Action> Start()
+        {
+            var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (var job in queue.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+            return queue;
         }
 
         /// <summary>A shown window of the stand-in PC after its first scan.</summary>
