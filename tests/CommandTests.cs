@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Threading;
+using Microsoft.Win32;
 using System.Linq;
 using Xunit;
 using static FenvaVio.Tests.Harness;
@@ -40,6 +43,24 @@ namespace FenvaVio.Tests
             Assert.Contains("Ethernet Controller | Missing driver · no verified package; use the official support page | No verified package", log);
             Assert.Contains("NVIDIA GeForce RTX 4060 | Optional · the device works; version not compared | NVIDIA - Display - 32.0.15.6614", log);
             Assert.Equal("Verified selectable offers: 2", log.Last());
+        }
+    
+        [Fact]
+        public void SilentInstallThenUninstallLeavesNothingBehind()
+        {
+            Pc();
+            string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "FenvaVio"), copy = Path.Combine(programs, "FenvaVio.exe");
+            string menu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "FenvaVio"), key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\FenvaVio";
+            Assert.Equal(0, Program("--install", "/S"));
+            Assert.Equal(File.ReadAllBytes(Exe), File.ReadAllBytes(copy));
+            Assert.Contains("Arguments=--uninstall", File.ReadAllText(Path.Combine(menu, "Uninstall FenvaVio.lnk")));
+            Assert.Contains("Target=" + copy, File.ReadAllText(Path.Combine(menu, "FenvaVio.lnk")));
+            using (var entry = Registry.CurrentUser.OpenSubKey(key)) Assert.Equal("\"" + copy + "\" --uninstall-silent", entry.GetValue("QuietUninstallString"));
+            Assert.Equal(0, Program("--uninstall-silent"));
+            Assert.False(Directory.Exists(menu));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(key));
+            for (int i = 0; i < 100 && Directory.Exists(programs); i++) Thread.Sleep(200);
+            Assert.False(Directory.Exists(programs), "The delayed clean-up removes the installed copy");
         }
     }
 }

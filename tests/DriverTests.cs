@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -77,6 +78,56 @@ namespace FenvaVio.Tests
             var device = InstallCatalogPackage("hp", "hp-pro-mini-400-g9-intel-ethernet-sp156586");
             Assert.Equal(0, device.ProblemCode);
             Assert.Equal("13.0.14.0", device.Version);
+        }
+    
+        /// <summary>An extracted official package for the stand-in PC's Ethernet controller.</summary>
+        static string EthernetPackage()
+        {
+            string folder = Temp("package"); Directory.CreateDirectory(Path.Combine(folder, "x64"));
+            File.WriteAllText(Path.Combine(folder, "x64", "rt25.inf"), "[Version]\r\nClass=Net\r\nProvider=%Realtek%\r\nDriverVer=10/21/2024,1125.28.1021.2024\r\n[Realtek.NTamd64]\r\n%Lan%=Install, PCI\\VEN_10EC&DEV_8125&SUBSYS_7D781462&REV_05\r\n[Strings]\r\nRealtek=\"Realtek\"\r\nLan=\"Realtek 2.5GbE\"\r\n");
+            return folder;
+        }
+        static Device Ethernet(MainForm form) { return Field<HardwareReport>(form, "report").Devices.Single(d => d.Name == "Ethernet Controller"); }
+
+        [Fact]
+        public void LocalInfPackageInstallsThroughPnputil()
+        {
+            Pc(); string inf = Path.Combine(EthernetPackage(), "x64", "rt25.inf");
+            Ui(() => { using (var form = Window())
+            {
+                Do(form, () => Call(form, "InstallInf"), Choose(inf));
+                Assert.Equal(0, Ethernet(form).ProblemCode);
+                Assert.Equal("Installing local INF package", new HistoryStore(HistoryStore.DefaultPath).Load().First().Operation);
+            } });
+        }
+
+        [Fact]
+        public void DriverFolderBackupIsVerifiedAndRestored()
+        {
+            string machine = Pc(), package = EthernetPackage(), usb = Temp("usb"); Directory.CreateDirectory(usb);
+            Ui(() => { using (var form = Window())
+            {
+                Do(form, () => Call(form, "InstallFolder"), Choose(package));
+                Assert.Equal("1125.28.1021.2024", Ethernet(form).Version);
+                Do(form, () => Call(form, "BackupDrivers"), Choose(usb));
+                string backup = Directory.GetDirectories(usb).Single();
+                Assert.Equal("PRO B650-VC WIFI (MS-7D78)", DriverBackup.Verify(backup).BoardProduct);
+                Assert.Single(Directory.GetFiles(backup, "*.inf", SearchOption.AllDirectories));
+                Harness.Device(machine, "Ethernet Controller", "ConfigManagerErrorCode", 43);
+                Do(form, () => Call(form, "Scan"));
+                Assert.Equal(43, Ethernet(form).ProblemCode);
+                Do(form, () => Call(form, "RestoreBackup"), Choose(backup));
+                Assert.Equal(0, Core.Scan().Devices.Single(d => d.Name == "Ethernet Controller").ProblemCode);
+                Assert.Equal("Installing verified backup", new HistoryStore(HistoryStore.DefaultPath).Load().First().Operation);
+            } });
+        }
+
+        [Fact]
+        public void CreateRestorePointRecordsOne()
+        {
+            Pc();
+            Ui(() => { using (var form = Window()) Do(form, () => Call(form, "ManualRestore")); });
+            Assert.Contains("\"Description\": \"FenvaVio - before driver changes\"", Harness.Machine());
         }
     }
 }

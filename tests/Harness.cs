@@ -37,6 +37,18 @@ namespace FenvaVio.Tests
 
         public static string Machine() { return File.ReadAllText(Environment.GetEnvironmentVariable("FENVAVIO_MACHINE")); }
 
+        /// <summary>
+        /// Changes one WMI device of the stand-in PC, as a change outside FenvaVio would.
+        /// </summary>
+        public static void Device(string machine, string name, string property, object value)
+        {
+            var json = new System.Web.Script.Serialization.JavaScriptSerializer();
+            var pc = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(machine));
+            var devices = (object[])((Dictionary<string, object>)pc["Wmi"])["Win32_PnPEntity"];
+            devices.Cast<Dictionary<string, object>>().Single(d => (string)d["Name"] == name)[property] = value;
+            File.WriteAllText(machine, json.Serialize(pc));
+        }
+
         public static int Run(string file, string arguments)
         {
             using (var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
@@ -64,25 +76,53 @@ namespace FenvaVio.Tests
         /// answer (default: OK or Yes).
         /// </summary>
         public static void Wait(MainForm form) { Do(form, () => { }); }
-        public static void Do(MainForm form, Action action, Func<Form, bool> answer = null)
+        public static void Do(MainForm form, Action action, Func<Form, bool?> answer = null)
         {
             var until = DateTime.UtcNow.AddSeconds(180);
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 timer.Tick += delegate { Answer(form, answer); };
                 timer.Start(); action();
-                do { Application.DoEvents(); Thread.Sleep(20); } while ((Field<bool>(form, "busy") || Application.OpenForms.Count > 1) && DateTime.UtcNow < until);
+                // Idle means half a second without work or dialogs, so that work queued by
+                // BeginInvoke after an operation also runs.
+                var idle = DateTime.UtcNow;
+                while (DateTime.UtcNow < until && DateTime.UtcNow - idle < TimeSpan.FromMilliseconds(500))
+                {
+                    Application.DoEvents(); Thread.Sleep(20);
+                    if (Field<bool>(form, "busy") || Application.OpenForms.Count > 1) idle = DateTime.UtcNow;
+                }
             }
             Assert.False(Field<bool>(form, "busy"), "The window is still busy");
         }
         public static readonly List<string> Dialogs = new List<string>();
-        static void Answer(MainForm form, Func<Form, bool> answer)
+        static void Answer(MainForm form, Func<Form, bool?> answer)
         {
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
             {
                 Dialogs.Add(dialog.Text + ": " + string.Join(" | ", All(dialog).Where(c => c is Label || c is TextBox).Select(c => c.Text)));
-                dialog.DialogResult = answer == null || answer(dialog) ? (dialog.GetType().Name == "MessageBoxForm" || All(dialog).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK) : DialogResult.Cancel;
+                bool? yes = answer == null ? true : answer(dialog);
+                if (yes != null) dialog.DialogResult = yes.Value ? (dialog.GetType().Name == "MessageBoxForm" || All(dialog).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK) : DialogResult.Cancel;
             }
+        }
+
+        /// <summary>
+        /// Answers a folder or file dialog with path, as a person picks it, and every other
+        /// dialog with OK or Yes.
+        /// </summary>
+        public static Func<Form, bool?> Choose(string path)
+        {
+            return dialog =>
+            {
+                var tree = All(dialog).FirstOrDefault(c => c.GetType().Name == "FolderBrowserTreeView");
+                var name = All(dialog).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                if (tree == null && name == null) return true;
+                if (name != null) name.Text = path;
+                All(dialog).OfType<Button>().First(b => b.Text == "OK" || b.Text == "Open" || b.Text == "Save").PerformClick();
+                // Mono's folder tree only browses below the desktop folder, so the choice is set
+                // on the dialog itself.
+                if (tree != null) { var owner = dialog.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog); owner.GetType().GetField("selectedPath", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(owner, path); }
+                return null;
+            };
         }
 
         /// <summary>
