@@ -99,7 +99,8 @@ namespace FenvaVio.Tests
         {
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
             {
-                Dialogs.Add(dialog.Text + ": " + string.Join(" | ", All(dialog).Where(c => c is Label || c is TextBox).Select(c => c.Text)));
+                var message = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                Dialogs.Add(dialog.Text + ": " + (message != null ? message.GetValue(dialog) : string.Join(" | ", All(dialog).Where(c => c is Label || c is TextBox).Select(c => c.Text))));
                 bool? yes = answer == null ? true : answer(dialog);
                 if (yes != null) dialog.DialogResult = yes.Value ? (dialog.GetType().Name == "MessageBoxForm" || All(dialog).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK) : DialogResult.Cancel;
             }
