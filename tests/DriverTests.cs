@@ -129,5 +129,47 @@ namespace FenvaVio.Tests
             Ui(() => { using (var form = Window()) Do(form, () => Call(form, "ManualRestore")); });
             Assert.Contains("\"Description\": \"FenvaVio - before driver changes\"", Harness.Machine());
         }
+    
+        [Fact]
+        public void ViewsListMissingOptionalAndOtherCategoryActions()
+        {
+            Pc();
+            Ui(() => { using (var form = Window())
+            {
+                Do(form, () => Call(form, "FindDrivers"));
+                var grid = Field<DataGridView>(form, "updates"); var view = Field<CategoryPicker>(form, "driverView");
+                Func<string[]> rows = () => grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value + "/" + (r.Cells[0].Value ?? "none") + "/" + r.Cells[5].Value).ToArray();
+                view.SelectedIndex = 1;
+                Assert.Equal(new[] { "NVIDIA GeForce RTX 4060/False/Details" }, rows());
+                Field<CheckBox>(form, "otherDevices").Checked = true; view.SelectedIndex = 2;
+                Assert.Equal(new[] { "Ethernet Controller/none/Official ZIP", "Network Controller/False/Details", "System Firmware/none/Details", "NVIDIA GeForce RTX 4060/False/Details" }, rows());
+            } });
+        }
+
+        [Fact]
+        public void DownloadOnlyFillsTheCacheWithoutInstalling()
+        {
+            Pc();
+            Ui(() => { using (var form = Window())
+            {
+                Do(form, () => Call(form, "FindDrivers"));
+                Call(form, "SelectRecommended");
+                Do(form, () => Call(form, "Apply", false));
+                Assert.Contains("RESULT: Downloaded to this PC", Field<TextBox>(form, "logBox").Text);
+            } });
+            Assert.Contains("\"IsDownloaded\":true", Harness.Machine());
+            Assert.Equal(28, Core.Scan().Devices.Single(d => d.Name == "Network Controller").ProblemCode);
+        }
+
+        [Fact]
+        public void SetupNetworkStageTicksOnlyMissingNetworkPackages()
+        {
+            Pc();
+            Ui(() => { using (var form = Window())
+            {
+                Do(form, () => Call(form, "FindDriversWithPriority", 1));
+                Assert.Equal(new[] { "Network Controller" }, Field<DataGridView>(form, "updates").Rows.Cast<DataGridViewRow>().Where(r => Equals(r.Cells[0].Value, true)).Select(r => (string)r.Cells[1].Value));
+            } });
+        }
     }
 }
