@@ -66,7 +66,7 @@ namespace FenvaVio
         public void SavePreview(string path, int page, bool light)
         {
             tabs.SelectedIndex = page;
-            if (light) { theme.Apply(this, true, false); FillDevices(); }
+            if (light) { theme.Apply(this, true, false); themeButton.Text = "Dark mode"; FillDevices(); }
             SaveWindow(this, path);
         }
 

@@ -40,6 +40,21 @@ namespace FenvaVio.StandIns
         }
         public static string Text(Dictionary<string, object> row, string key) { object v; return row.TryGetValue(key, out v) && v != null ? Convert.ToString(v) : ""; }
         /// <summary>
+        /// Windows Update puts a driver's package into the driver store as a third-party oemN.inf,
+        /// which pnputil and dism then export; the stand-in package is one INF naming the ID.
+        /// </summary>
+        public static string AddToStore(Dictionary<string, object> machine, string hardwareId, string version, string provider)
+        {
+            var store = Rows(machine, "DriverStore"); string published = "oem" + (store.Count + 1) + ".inf";
+            var folder = Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("FENVAVIO_MACHINE")), "DriverStore", published.Substring(0, published.Length - 4));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "update.inf"), "[Version]\r\nProvider=%Provider%\r\nDriverVer=01/01/2026," + version + "\r\n[Models]\r\n%Device%=Install, " + hardwareId + "\r\n[Strings]\r\nProvider=\"" + provider + "\"\r\nDevice=\"Windows Update driver\"\r\n");
+            store.Add(new Dictionary<string, object> { { "Published", published }, { "Original", "update.inf" }, { "Provider", provider }, { "Version", version }, { "Folder", published.Substring(0, published.Length - 4) } });
+            machine["DriverStore"] = store.ToArray();
+            return published;
+        }
+
+        /// <summary>
         /// A driver now works on every present device that one of the IDs names, as Windows shows
         /// it after an install: problem code 0 and a signed-driver row with the package's data.
         /// </summary>

@@ -102,7 +102,7 @@ namespace FenvaVio.StandIns
                 {
                     row["IsInstalled"] = true;
                     if (u.DriverClass == "Firmware") row["Staged"] = true;
-                    else Machine.InstallDriver(machine, new[] { u.DriverHardwareID }, Machine.Text(row, "DriverVersion"), Machine.Text(row, "DriverProvider"), "oem" + Machine.Rows(Machine.Classes(machine), "Win32_PnPSignedDriver").Count + ".inf");
+                    else Machine.InstallDriver(machine, new[] { u.DriverHardwareID }, Machine.Text(row, "DriverVersion"), Machine.Text(row, "DriverProvider"), Machine.AddToStore(machine, u.DriverHardwareID, Machine.Text(row, "DriverVersion"), Machine.Text(row, "DriverProvider")));
                     if (u.DriverClass == "Firmware" || Machine.Text(row, "RebootRequired") == "True") result.RebootRequired = true;
                 }
                 else result.ResultCode = 4;

@@ -31,6 +31,7 @@ namespace FenvaVio.Tests
                 Assert.True(Directory.Exists(entry.BackupFolder));
                 Assert.Equal(28, entry.Before.Devices.Single(d => d.Name == "Network Controller").ProblemCode);
                 Assert.Equal(0, entry.After.Devices.Single(d => d.Name == "Network Controller").ProblemCode);
+                Assert.Contains("\"Published\":\"oem1.inf\",\"Original\":\"update.inf\"", Harness.Machine());
             } });
         }
 
