@@ -33,6 +33,14 @@ namespace FenvaVio.Tests
         }
 
         [Fact]
+        public void CheckUpdatesAsksWindowsUpdateForTheOffers()
+        {
+            Pc(); string output = Temp("updates.log");
+            Assert.Equal(0, Program("--check-updates", output));
+            Assert.StartsWith("3 driver package(s) returned by Windows Update.", File.ReadAllLines(output)[1]);
+        }
+
+        [Fact]
         public void DiagnoseWritesOnePlanLinePerDevice()
         {
             Pc(); string output = Temp("diagnose.log");
