@@ -16,7 +16,7 @@ ln -sf "$FENVAVIO_ROOT/stubs/bin/winget.exe" "$FENVAVIO_PROFILE/local/Microsoft/
 export FENVAVIO_MACHINE=${FENVAVIO_MACHINE:-$FENVAVIO_PROFILE/machine.json} FENVAVIO_PWSH=$FENVAVIO_ROOT/.tools/pwsh
 export HOME=$FENVAVIO_PROFILE/home XDG_DATA_HOME=$FENVAVIO_PROFILE/local MONO_IOMAP=all MONO_REGISTRY_PATH=$FENVAVIO_PROFILE/registry
 export PATH=$FENVAVIO_ROOT/stubs/bin:$PATH POWERSHELL_TELEMETRY_OPTOUT=1 DOTNET_CLI_TELEMETRY_OPTOUT=1
-cert-sync --quiet --user "$FENVAVIO_ROOT/stubs/pki/ca.pem" >/dev/null
+cert-sync --quiet --user "$FENVAVIO_ROOT/stubs/pki/tls-ca.pem" >/dev/null
 rm -f "$FENVAVIO_PROFILE/proxy-port"
 python3 "$FENVAVIO_ROOT/stubs/vendor-sites.py" "$FENVAVIO_PROFILE/proxy-port" "$FENVAVIO_PROFILE/certs" &
 FENVAVIO_PROXY=$!

@@ -2,7 +2,7 @@
 """Stand-in for the vendor download sites (not the vendors' servers): a local HTTPS CONNECT proxy.
 
 FenvaVio reaches it through http_proxy. For any host it answers TLS with a certificate from the
-stand-in CA (stubs/pki, trusted by the start command for the profile's Mono only) and serves
+stand-in TLS CA (stubs/pki/tls-ca.*, trusted by the start command for the profile's Mono only) and serves
 stubs/sites/HOST/PATH; a file PATH.redirect holds a redirect target. Anything else is 404.
 Usage: vendor-sites.py PORT-FILE CERT-FOLDER
 """
@@ -26,7 +26,7 @@ def certificate(host):
                 ext.write('basicConstraints=CA:false\nkeyUsage=critical,digitalSignature,keyEncipherment\nextendedKeyUsage=serverAuth\nsubjectAltName=DNS:%s\n' % host)
             quiet = dict(stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL, check=True)
             subprocess.run(['openssl', 'req', '-newkey', 'rsa:2048', '-nodes', '-keyout', key, '-out', csr, '-subj', '/CN=' + host], **quiet)
-            subprocess.run(['openssl', 'x509', '-req', '-in', csr, '-CA', os.path.join(PKI, 'ca.pem'), '-CAkey', os.path.join(PKI, 'ca.key'), '-set_serial', str(abs(hash(host)) % 10**12 + 2), '-days', '825', '-out', pem + '.tmp', '-extfile', ext.name], **quiet)
+            subprocess.run(['openssl', 'x509', '-req', '-in', csr, '-CA', os.path.join(PKI, 'tls-ca.pem'), '-CAkey', os.path.join(PKI, 'tls-ca.key'), '-set_serial', str(abs(hash(host)) % 10**12 + 2), '-days', '825', '-out', pem + '.tmp', '-extfile', ext.name], **quiet)
             os.unlink(ext.name); os.unlink(csr); os.replace(pem + '.tmp', pem)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(pem, pem[:-4] + '.key')

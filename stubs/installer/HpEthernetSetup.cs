@@ -1,7 +1,7 @@
 // Stand-in, not HP's software: the installer that the vendor-site stand-in serves for the HP
 // catalog package (sp156586.exe). Run, it installs its Intel Ethernet INF through pnputil, as a
-// vendor installer does. Built with mcs and signed with the stand-in "HP Inc." certificate (see
-// README, stand-ins); the catalog's SHA-256 is that of the signed file.
+// vendor installer does. Built with mcs and signed with the stand-in "HP Inc." certificate, whose key
+// was not kept (README, stand-ins); the catalog's SHA-256 is that of the signed file.
 using System;
 using System.Diagnostics;
 using System.IO;
