@@ -42,8 +42,13 @@ namespace FenvaVio
         /// </summary>
         public static List<DriverAction> Build(HardwareReport report, IEnumerable<DriverUpdate> updates, Action<string> log)
         {
+            int build; bool is64Bit; Target(report, out build, out is64Bit);
+            return Build(report, updates, log, build, is64Bit);
+        }
+        internal static void Target(HardwareReport report, out int windowsBuild, out bool is64Bit)
+        {
             var build = Regex.Match(report.Windows ?? "", @"\(\d+\.\d+\.(\d+)\)\s*$");
-            return Build(report, updates, log, build.Success ? int.Parse(build.Groups[1].Value) : 0, (report.Architecture ?? "").StartsWith("64"));
+            windowsBuild = build.Success ? int.Parse(build.Groups[1].Value) : 0; is64Bit = (report.Architecture ?? "").StartsWith("64");
         }
 
         /// <summary>
@@ -116,7 +121,7 @@ namespace FenvaVio
         /// </summary>
         public static bool Matches(HardwareReport report, DriverUpdate update)
         {
-            return report != null && update != null && DriverPlanner.Firmware(update) && (update.HardwareId ?? "").StartsWith("UEFI\\", StringComparison.OrdinalIgnoreCase)
+            return report != null && update != null && (update.HardwareId ?? "").StartsWith("UEFI\\", StringComparison.OrdinalIgnoreCase)
                 && report.Devices.Any(d => (d.HardwareIds ?? new string[0]).Any(id => string.Equals(id, update.HardwareId, StringComparison.OrdinalIgnoreCase)));
         }
 

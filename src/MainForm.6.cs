@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Management;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace FenvaVio
@@ -244,8 +243,7 @@ namespace FenvaVio
                 address = AskLink("Paste the direct HTTPS ZIP link of the official driver for:\n" + a.Device.Name + "\n" + string.Join("; ", a.Device.HardwareIds ?? new string[0]) + "\n\nChoose the exact model, Windows version and architecture on the manufacturer's site. Only INFs that name this device are installed.");
                 if (string.IsNullOrEmpty(address)) return;
             }
-            var build = Regex.Match(report.Windows ?? "", @"\(\d+\.\d+\.(\d+)\)\s*$"); int windowsBuild = build.Success ? int.Parse(build.Groups[1].Value) : Environment.OSVersion.Version.Build;
-            bool x64 = (report.Architecture ?? "").StartsWith("64"); var device = a.Device; HardwareReport next = null;
+            int windowsBuild; bool x64; DriverPlanner.Target(report, out windowsBuild, out x64); var device = a.Device; HardwareReport next = null;
             string folder = Path.Combine(Path.GetTempPath(), "FenvaVio-driver-" + Guid.NewGuid().ToString("N"));
             Work("Installing manufacturer driver for " + device.Name, delegate
             {
@@ -263,7 +261,7 @@ namespace FenvaVio
                             : VendorDriver.ExtractMatchingInf(zip, Path.Combine(folder, "package"), device, windowsBuild, x64, p.AllowWin10InfOnWin11, p.CompanionInfNames, p.PreferredInfPath, p.InnerArchivePath);
                         if (p != null) VendorDriver.VerifyInfCatalogSignatures(infs, p.ExpectedCatalogSigner, x64);
                         int worst = 0;
-                        foreach (var inf in infs) { Log(Core.Run(Pnputil, Core.InfArguments(inf, windowsBuild), 1800000, out code)); if (code != 0 && worst != 1) worst = code == 3010 ? 3010 : 1; }
+                        foreach (var inf in infs) { Log(Core.Run(Pnputil, Core.InfArguments(inf, Environment.OSVersion.Version.Build), 1800000, out code)); if (code != 0 && worst != 1) worst = code == 3010 ? 3010 : 1; }
                         InstallResult(worst);
                     }
                 }

@@ -14,7 +14,7 @@ namespace FenvaVio.Tests
         public void StagedFirmwareIsRecordedAndVerifiedAfterARestart()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDrivers"));
                 var offers = Field<DataGridView>(form, "firmwareGrid");
@@ -31,14 +31,14 @@ namespace FenvaVio.Tests
                 var text = Field<TextBox>(form, "verificationDetails").Text;
                 Assert.Contains("BIOS: 1.A1", text);
                 Assert.Contains("BIOS version changed after restart", text);
-            } });
+            });
         }
 
         [Fact]
         public void ReadinessAndHashFillTheTechnicalDetails()
         {
             Pc(); string file = Path.Combine(Root, "stubs", "sites", "download.msi.com", "bios", "mb", "7D78v1A1.zip");
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 var details = Field<TextBox>(form, "biosDetails");
                 Do(form, () => Call(form, "FirmwareReadiness"));
@@ -48,14 +48,14 @@ namespace FenvaVio.Tests
                 Do(form, () => Call(form, "HashFirmware"), Choose(file));
                 Assert.Contains(RescueKit.Hash(file), details.Text);
                 Assert.Contains("identity only", details.Text);
-            } });
+            });
         }
 
         [Fact]
         public void MsiGuideDownloadsAVerifiedPreparationKit()
         {
             Pc(); string usb = Temp("usb"); Directory.CreateDirectory(usb); bool prepared = false, enabled = false;
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "VendorBiosGuide"), dialog =>
                 {
@@ -70,7 +70,7 @@ namespace FenvaVio.Tests
                     All(dialog).OfType<CheckBox>().Single().Checked = true;
                     return true;
                 });
-            } });
+            });
             Assert.True(enabled);
             Assert.StartsWith("4 file(s) match", RescueKit.Verify(Directory.GetDirectories(usb).Single()));
         }

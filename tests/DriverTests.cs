@@ -14,7 +14,7 @@ namespace FenvaVio.Tests
         public void InstallSelectedMakesTheMissingDeviceWorkAndRecordsIt()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDrivers"));
                 var grid = Field<DataGridView>(form, "updates");
@@ -32,14 +32,14 @@ namespace FenvaVio.Tests
                 Assert.Equal(28, entry.Before.Devices.Single(d => d.Name == "Network Controller").ProblemCode);
                 Assert.Equal(0, entry.After.Devices.Single(d => d.Name == "Network Controller").ProblemCode);
                 Assert.Contains("\"Published\":\"oem1.inf\",\"Original\":\"update.inf\"", Harness.Machine());
-            } });
+            });
         }
 
         [Fact]
         public void PastedOfficialZipInstallsOnTheSelectedDevice()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDrivers"));
                 var grid = Field<DataGridView>(form, "updates");
@@ -49,13 +49,13 @@ namespace FenvaVio.Tests
                 Assert.Equal(0, ethernet.ProblemCode);
                 Assert.Equal("1125.28.1021.2024", ethernet.Version);
                 Assert.Equal("Installing manufacturer driver for Ethernet Controller", new HistoryStore(HistoryStore.DefaultPath).Load().First().Operation);
-            } });
+            });
         }
     
         static Device InstallCatalogPackage(string pc, string package)
         {
             Pc(pc); Device device = null;
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDrivers"));
                 var grid = Field<DataGridView>(form, "updates");
@@ -63,7 +63,7 @@ namespace FenvaVio.Tests
                 grid.CurrentCell = grid.Rows[0].Cells[1];
                 Do(form, () => Call(form, "SelectedDriverSource"));
                 device = Field<HardwareReport>(form, "report").Devices.Single();
-            } });
+            });
             return device;
         }
 
@@ -94,19 +94,19 @@ namespace FenvaVio.Tests
         public void LocalInfPackageInstallsThroughPnputil()
         {
             Pc(); string inf = Path.Combine(EthernetPackage(), "x64", "rt25.inf");
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "InstallInf"), Choose(inf));
                 Assert.Equal(0, Ethernet(form).ProblemCode);
                 Assert.Equal("Installing local INF package", new HistoryStore(HistoryStore.DefaultPath).Load().First().Operation);
-            } });
+            });
         }
 
         [Fact]
         public void DriverFolderBackupIsVerifiedAndRestored()
         {
             string machine = Pc(), package = EthernetPackage(), usb = Temp("usb"); Directory.CreateDirectory(usb);
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "InstallFolder"), Choose(package));
                 Assert.Equal("1125.28.1021.2024", Ethernet(form).Version);
@@ -120,14 +120,14 @@ namespace FenvaVio.Tests
                 Do(form, () => Call(form, "RestoreBackup"), Choose(backup));
                 Assert.Equal(0, Core.Scan().Devices.Single(d => d.Name == "Ethernet Controller").ProblemCode);
                 Assert.Equal("Installing verified backup", new HistoryStore(HistoryStore.DefaultPath).Load().First().Operation);
-            } });
+            });
         }
 
         [Fact]
         public void CreateRestorePointRecordsOne()
         {
             Pc();
-            Ui(() => { using (var form = Window()) Do(form, () => Call(form, "ManualRestore")); });
+            OnWindow(form => Do(form, () => Call(form, "ManualRestore")));
             Assert.Contains("\"Description\": \"FenvaVio - before driver changes\"", Harness.Machine());
         }
     
@@ -135,7 +135,7 @@ namespace FenvaVio.Tests
         public void ViewsListMissingOptionalAndOtherCategoryActions()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDrivers"));
                 var grid = Field<DataGridView>(form, "updates"); var view = Field<CategoryPicker>(form, "driverView");
@@ -144,20 +144,20 @@ namespace FenvaVio.Tests
                 Assert.Equal(new[] { "NVIDIA GeForce RTX 4060/False/Details" }, rows());
                 Field<CheckBox>(form, "otherDevices").Checked = true; view.SelectedIndex = 2;
                 Assert.Equal(new[] { "Ethernet Controller/none/Official ZIP", "Network Controller/False/Details", "System Firmware/none/Details", "NVIDIA GeForce RTX 4060/False/Details" }, rows());
-            } });
+            });
         }
 
         [Fact]
         public void DownloadOnlyFillsTheCacheWithoutInstalling()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDrivers"));
                 Call(form, "SelectRecommended");
                 Do(form, () => Call(form, "Apply", false));
                 Assert.Contains("RESULT: Downloaded to this PC", Field<TextBox>(form, "logBox").Text);
-            } });
+            });
             Assert.Contains("\"IsDownloaded\":true", Harness.Machine());
             Assert.Equal(28, Core.Scan().Devices.Single(d => d.Name == "Network Controller").ProblemCode);
         }
@@ -166,11 +166,11 @@ namespace FenvaVio.Tests
         public void SetupNetworkStageTicksOnlyMissingNetworkPackages()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDriversWithPriority", 1));
                 Assert.Equal(new[] { "Network Controller" }, Field<DataGridView>(form, "updates").Rows.Cast<DataGridViewRow>().Where(r => Equals(r.Cells[0].Value, true)).Select(r => (string)r.Cells[1].Value));
-            } });
+            });
         }
     }
 }

@@ -147,6 +147,9 @@ namespace FenvaVio.Tests
             return queue;
         }
 
+        /// <summary>A window job on a shown window of the stand-in PC after its first scan.</summary>
+        public static void OnWindow(Action<MainForm> job) { Ui(() => { using (var form = Window()) job(form); }); }
+
         /// <summary>A shown window of the stand-in PC after its first scan.</summary>
         public static MainForm Window()
         {

@@ -15,14 +15,14 @@ namespace FenvaVio.Tests
         public void BusyStateBlocksActionsUntilTheWorkEnds()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 var actions = Field<System.Collections.Generic.List<Button>>(form, "actions");
                 Call(form, "FindDrivers");
                 Assert.True(Field<bool>(form, "busy") && actions.All(b => !b.Enabled) && Field<ProgressBar>(form, "progress").Visible);
                 Wait(form);
                 Assert.True(actions.All(b => b.Enabled) && !Field<ProgressBar>(form, "progress").Visible);
-            } });
+            });
         }
 
         [Fact]
@@ -30,7 +30,7 @@ namespace FenvaVio.Tests
         {
             Pc(); string export = Temp("history.txt"), inf = Path.Combine(Directory.CreateDirectory(Temp("package")).FullName, "lan.inf");
             File.WriteAllText(inf, "[Version]\r\nProvider=%R%\r\nDriverVer=01/01/2025,2.0.0.1\r\n[Models]\r\n%D%=Install, PCI\\VEN_10EC&DEV_8125&SUBSYS_7D781462\r\n[Strings]\r\nR=\"Realtek\"\r\nD=\"LAN\"\r\n");
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "InstallInf"), Choose(inf));
                 var grid = Field<DataGridView>(form, "historyGrid");
@@ -44,14 +44,14 @@ namespace FenvaVio.Tests
                 Do(form, () => bar.Single(b => b.Text == "Clear history").PerformClick());
                 Assert.Equal(0, grid.Rows.Count);
                 Assert.Empty(new HistoryStore(HistoryStore.DefaultPath).Load());
-            } });
+            });
         }
 
         [Fact]
         public void AboutPageKeepsUpdatesOffForAnUnsignedBuildAndExportsTheNotice()
         {
             Pc(); string export = Temp("notice.txt");
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "CheckAppUpdates"));
                 Assert.Contains("Update checks require a valid publisher signature", Dialogs.Last());
@@ -62,14 +62,14 @@ namespace FenvaVio.Tests
                 Field<TabControl>(form, "tabs").SelectedIndex = 7;
                 Do(form, () => All(form).OfType<Button>().Single(b => b.Text == "Export legal notice").PerformClick(), Choose(export));
                 Assert.Equal(LegalContent.Text, File.ReadAllText(export));
-            } });
+            });
         }
 
         [Fact]
         public void AppsPageChecksAndUpdatesThroughWinget()
         {
             Pc();
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 var grid = Field<DataGridView>(form, "appGrid");
                 grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "7zip.7zip").Cells[0];
@@ -78,21 +78,21 @@ namespace FenvaVio.Tests
                 Do(form, () => Call(form, "CheckOptionalApp", true));
                 Assert.Contains("\"7zip.7zip\": \"24.09\"", Harness.Machine());
                 Assert.Equal("Updating app · 7-Zip", new HistoryStore(HistoryStore.DefaultPath).Load().First().Operation);
-            } });
+            });
         }
 
         [Fact]
         public void RescueKitGetsAnOfficialDownloadThatVerifies()
         {
             Pc(); string usb = Temp("usb"); Directory.CreateDirectory(usb);
-            Ui(() => { using (var form = Window())
+            OnWindow(form =>
             {
                 Do(form, () => Call(form, "CreateRescueKit"), Choose(usb));
                 string kit = Directory.GetDirectories(usb).Single();
                 Do(form, () => Call(form, "AddRescueDownload"), dialog => { if (dialog.Text != "Add an official driver download") return Choose(kit)(dialog); All(dialog).OfType<TextBox>().Single().Text = "https://download.msi.com/dvr_exe/mb/realtek_pcie_2.5g_lan_w11.zip"; return true; });
                 Do(form, () => Call(form, "VerifyRescueKit"), Choose(kit));
                 Assert.StartsWith("4 file(s) match the saved sizes and hashes", Dialogs.Last().Substring("Rescue kit verification: ".Length));
-            } });
+            });
         }
 
         [Fact]
@@ -111,7 +111,7 @@ namespace FenvaVio.Tests
         public void DeviceManagerOpensThroughTheShell()
         {
             Pc();
-            Ui(() => { using (var form = Window()) Call(form, "Open", "devmgmt.msc"); });
+            OnWindow(form => Call(form, "Open", "devmgmt.msc"));
             for (int i = 0; i < 50 && !Harness.Machine().Contains("devmgmt.msc"); i++) System.Threading.Thread.Sleep(100);
             Assert.Contains("\"Tool\": \"devmgmt.msc\"", Harness.Machine());
         }
