@@ -61,11 +61,10 @@ namespace FenvaVio {
             // Null when no row is current or the row's Tag is not a DriverAction. The details then
             // fall back to the prompt below.
             var a = updates.CurrentRow == null ? null : updates.CurrentRow.Tag as DriverAction;
-            // Counts rows whose first cell holds a boxed true. Equals tolerates null cell values.
-            // The summary is updated before the early return, so it stays current even with no
-            // selection.
+            // Counts the ticked rows as Apply reads them. The summary is updated before the early
+            // return, so it stays current even with no selection.
             selectionSummary.Text = updates.Rows.Count == 0 ? (checkedUpdates ? "No matching driver actions. This does not prove every vendor driver is current." : "Check for updates to find official packages.") :
-                updates.Rows.Cast<DataGridViewRow>().Count(r => Equals(r.Cells[0].Value, true)) + " selected  ·  " + updates.Rows.Count + " driver actions";
+                Ticked().Count + " selected  ·  " + updates.Rows.Count + " driver actions";
             // Returns after the summary is set, so the summary still reflects the grid when
             // nothing is selected.
             if (a == null) { packageDetails.Text = "Select a device to see its installed driver, package and matching information."; return; }

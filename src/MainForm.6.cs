@@ -149,7 +149,8 @@ namespace FenvaVio
             ShowPackageDetails();
         }
 
-        List<DriverAction> Ticked() { return updates.Rows.Cast<DataGridViewRow>().Where(r => Equals(r.Cells[0].Value, true)).Select(r => r.Tag as DriverAction).Where(a => a != null).ToList(); }
+        // A ticked box holds the column's TrueValue on Windows, but CheckState.Checked after a click under Mono.
+        List<DriverAction> Ticked() { return updates.Rows.Cast<DataGridViewRow>().Where(r => Equals(r.Cells[0].Value, true) || Equals(r.Cells[0].Value, CheckState.Checked)).Select(r => r.Tag as DriverAction).Where(a => a != null).ToList(); }
 
         bool ReviewTerms(string title, string terms)
         {

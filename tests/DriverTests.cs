@@ -148,18 +148,23 @@ namespace FenvaVio.Tests
         }
 
         [Fact]
-        public void DownloadOnlyFillsTheCacheWithoutInstalling()
+        public void ClickedOfferIsDownloadedWithoutInstallingAndAnotherClickUnticksIt()
         {
             Pc();
             OnWindow(form =>
             {
                 Do(form, () => Call(form, "FindDrivers"));
-                Call(form, "SelectRecommended");
+                Field<CategoryPicker>(form, "driverView").SelectedIndex = 1;
+                var grid = Field<DataGridView>(form, "updates"); var summary = Field<Label>(form, "selectionSummary");
+                Click(grid, 0, 0);
+                Assert.Equal("1 selected  ·  1 driver actions", summary.Text);
                 Do(form, () => Call(form, "Apply", false));
                 Assert.Contains("RESULT: Downloaded to this PC", Field<TextBox>(form, "logBox").Text);
+                Click(grid, 0, 0);
+                Assert.Equal("0 selected  ·  1 driver actions", summary.Text);
             });
-            Assert.Contains("\"IsDownloaded\":true", Harness.Machine());
-            Assert.Equal(28, Core.Scan().Devices.Single(d => d.Name == "Network Controller").ProblemCode);
+            Assert.Equal("NVIDIA - Display - 32.0.15.6614", Core.SearchUpdates(s => { }).Single(u => u.Downloaded).Title);
+            Assert.Equal("32.0.15.6094", Core.Scan().Devices.Single(d => d.Name == "NVIDIA GeForce RTX 4060").Version);
         }
 
         [Fact]
