@@ -29,14 +29,14 @@ namespace FenvaVio
             // no direct manufacturer package is expected.
             var asusPlan = DriverPlanner.Build(asus, new DriverUpdate[0], s => { }, 22631, true);
             check(asusPlan.Count == 0, "Direct ASUS LAN INF is offered only when the driver is missing");
+            HardwareReport asusMissing = new HardwareReport { BoardManufacturer = "ASUSTeK COMPUTER INC.", Devices = new List<Device> { new Device { Name = "Realtek LAN", Category = "Network", ProblemCode = 28, HardwareIds = new[] { "PCI\\VEN_10EC&DEV_8125&SUBSYS_892F1043&REV_05" } } } };
             // Build 19045 is outside the range this package targets, so it must be left out even
-            // when nothing else changes.
-            check(DriverPlanner.Build(asus, new DriverUpdate[0], s => { }, 19045, true).Count == 0, "Windows 11-only manufacturer package is not offered on Windows 10");
+            // though the driver is missing.
+            check(!DriverPlanner.Build(asusMissing, new DriverUpdate[0], s => { }, 19045, true).Any(a => a.Vendor != null), "Windows 11-only manufacturer package is not offered on Windows 10");
             var overlayPlan = DriverPlanner.Build(asus, new[] { new DriverUpdate { Id = Guid.NewGuid().ToString(), HardwareId = "PCI\\VEN_10EC&DEV_8125&SUBSYS_892F1043&REV_05", Title = "Older driver offer" } }, s => { }, 22631, true);
             // The device works and has an exact ID match. The offer is listed as optional, not
             // recommended, and its reason must say the versions were not compared.
             check(overlayPlan.Count == 1 && overlayPlan[0].Update != null && overlayPlan[0].Reason.Contains("version not compared") && !overlayPlan[0].Recommended, "Installed device shows the optional Windows Update choice without claiming it is newer");
-            HardwareReport asusMissing = new HardwareReport { BoardManufacturer = "ASUSTeK COMPUTER INC.", Devices = new List<Device> { new Device { Name = "Realtek LAN", Category = "Network", ProblemCode = 28, HardwareIds = new[] { "PCI\\VEN_10EC&DEV_8125&SUBSYS_892F1043&REV_05" } } } };
             check(DriverPlanner.Build(asusMissing, new DriverUpdate[0], s => { }, 22631, true).Any(a => a.Vendor != null && a.Vendor.Id == "asus-realtek-lan-1125.27.50.919-win11"), "Missing ASUS LAN device receives the verified direct INF offer");
             var hpLan = new HardwareReport { BoardManufacturer = "HP", SystemManufacturer = "HP", SystemModel = "HP Pro Mini 400 G9 Desktop PC", Devices = new List<Device> { new Device { Name = "Intel Ethernet", Category = "Network", ProblemCode = 28, CompatibleIds = new[] { "PCI\\VEN_8086&DEV_15B8" } } } };
             check(DriverPlanner.Build(hpLan, new DriverUpdate[0], s => { }, 22631, true).Any(a => a.Vendor != null && a.Vendor.Id == "hp-pro-mini-400-g9-intel-ethernet-sp156586"), "Planner offers the HP Ethernet rescue package only when its driver is missing");
