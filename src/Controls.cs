@@ -113,4 +113,83 @@ namespace FenvaVio
             foreach (Control child in c.Controls) Paint(child, light);
         }
     }
+
+    // Guided-page layout ownership. The parent owns one full-width column; each child
+    // receives its final bounds once, so controls never discover a width they cannot use.
+    public class GuidedPanel : Panel
+    {
+        bool arranging;
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            if (Visible) PerformLayout();
+        }
+        protected override void OnLayout(LayoutEventArgs e)
+        {
+            // Setting child bounds raises nested layout events; this flag stops them from re-entering
+            // the arrangement pass.
+            if (arranging) return;
+            // Before the form is shown, widths are not final, so only the default layout runs.
+            if (!IsHandleCreated || FindForm() == null || !FindForm().Visible)
+            {
+                base.OnLayout(e);
+                return;
+            }
+            arranging = true;
+            try
+            {
+                base.OnLayout(e);
+                // Reserves room for a vertical scrollbar at all times, so showing it later never
+                // narrows the column; the width never drops below 180.
+                int width = Math.Max(180, ClientSize.Width - Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 8);
+                int y = Padding.Top;
+                foreach (Control child in Controls)
+                {
+                    child.Dock = DockStyle.None;
+                    // Grids keep at least 170 pixels of height; other children get 0, which leaves
+                    // their height unbounded.
+                    int fixedHeight = child is DataGridView ? Math.Max(170, child.Height) : 0;
+                    child.MaximumSize = new Size(width, fixedHeight);
+                    child.MinimumSize = new Size(width, fixedHeight);
+                    int h = child.AutoSize ? child.GetPreferredSize(new Size(width, 0)).Height : Math.Max(35, child.Height);
+                    // Adding the scroll offset places children correctly while the panel is scrolled
+                    // down.
+                    child.SetBounds(Padding.Left + child.Margin.Left, y + child.Margin.Top + AutoScrollPosition.Y, width, h);
+                    y += h + child.Margin.Vertical;
+                }
+                AutoScrollMinSize = new Size(0, y + Padding.Bottom);
+                AutoScroll = y + Padding.Bottom > ClientSize.Height;
+                return;
+            }
+            finally { arranging = false; }
+        }
+    }
+    // Reports its own complete wrapped height for the width the layout pass proposes.
+    public class WrapText : Label
+    {
+        public WrapText()
+        {
+            AutoSize = true;
+            UseMnemonic = false;
+            Dock = DockStyle.Top;
+            Margin = new Padding(0, 0, 0, 12);
+        }
+        public override Size GetPreferredSize(Size proposed)
+        {
+            // Proposals of 10 or less, or unbounded widths, fall back to the parent's usable width, or
+            // 500 with no parent.
+            int availableWidth = proposed.Width > 10 && proposed.Width < int.MaxValue
+                ? proposed.Width
+                : (Parent == null ? 500 : Math.Max(80, Parent.ClientSize.Width - Parent.Padding.Horizontal - Margin.Horizontal));
+            Size text = TextRenderer.MeasureText(Text, Font,
+                new Size(Math.Max(40, availableWidth - Padding.Horizontal), int.MaxValue),
+                TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix);
+            // Adds 4 pixels beyond the measured text so the last wrapped line is not clipped.
+            return new Size(availableWidth, text.Height + Padding.Vertical + 4);
+        }
+    }
+    public class AutoBar : FlowLayoutPanel
+    {
+        public AutoBar() { AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; WrapContents = true; Dock = DockStyle.Top; Padding = new Padding(0,8,0,0); Margin = Padding.Empty; }
+    }
 }

@@ -15,84 +15,6 @@ using Microsoft.CSharp;
 
 namespace FenvaVio
 {
-// Guided-page layout ownership. The parent owns one full-width column; each child
-// receives its final bounds once, so controls never discover a width they cannot use.
-public class GuidedPanel : Panel
-{
-    bool arranging;
-    protected override void OnVisibleChanged(EventArgs e)
-    {
-        base.OnVisibleChanged(e);
-        if (Visible) PerformLayout();
-    }
-    protected override void OnLayout(LayoutEventArgs e)
-    {
-        // Setting child bounds raises nested layout events; this flag stops them from re-entering
-        // the arrangement pass.
-        if (arranging) return;
-        // Before the form is shown, widths are not final, so only the default layout runs.
-        if (!IsHandleCreated || FindForm() == null || !FindForm().Visible)
-        {
-            base.OnLayout(e);
-            return;
-        }
-        arranging = true;
-        try
-        {
-            base.OnLayout(e);
-            // Reserves room for a vertical scrollbar at all times, so showing it later never
-            // narrows the column; the width never drops below 180.
-            int width = Math.Max(180, ClientSize.Width - Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 8);
-            int y = Padding.Top;
-            foreach (Control child in Controls)
-            {
-                child.Dock = DockStyle.None;
-                // Grids keep at least 170 pixels of height; other children get 0, which leaves
-                // their height unbounded.
-                int fixedHeight = child is DataGridView ? Math.Max(170, child.Height) : 0;
-                child.MaximumSize = new Size(width, fixedHeight);
-                child.MinimumSize = new Size(width, fixedHeight);
-                int h = child.AutoSize ? child.GetPreferredSize(new Size(width, 0)).Height : Math.Max(35, child.Height);
-                // Adding the scroll offset places children correctly while the panel is scrolled
-                // down.
-                child.SetBounds(Padding.Left + child.Margin.Left, y + child.Margin.Top + AutoScrollPosition.Y, width, h);
-                y += h + child.Margin.Vertical;
-            }
-            AutoScrollMinSize = new Size(0, y + Padding.Bottom);
-            AutoScroll = y + Padding.Bottom > ClientSize.Height;
-            return;
-        }
-        finally { arranging = false; }
-    }
-}
-// Reports its own complete wrapped height for the width the layout pass proposes.
-public class WrapText : Label
-{
-    public WrapText()
-    {
-        AutoSize = true;
-        UseMnemonic = false;
-        Dock = DockStyle.Top;
-        Margin = new Padding(0, 0, 0, 12);
-    }
-    public override Size GetPreferredSize(Size proposed)
-    {
-        // Proposals of 10 or less, or unbounded widths, fall back to the parent's usable width, or
-        // 500 with no parent.
-        int availableWidth = proposed.Width > 10 && proposed.Width < int.MaxValue
-            ? proposed.Width
-            : (Parent == null ? 500 : Math.Max(80, Parent.ClientSize.Width - Parent.Padding.Horizontal - Margin.Horizontal));
-        Size text = TextRenderer.MeasureText(Text, Font,
-            new Size(Math.Max(40, availableWidth - Padding.Horizontal), int.MaxValue),
-            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix);
-        // Adds 4 pixels beyond the measured text so the last wrapped line is not clipped.
-        return new Size(availableWidth, text.Height + Padding.Vertical + 4);
-    }
-}
-public class AutoBar : FlowLayoutPanel
-{
-    public AutoBar() { AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; WrapContents = true; Dock = DockStyle.Top; Padding = new Padding(0,8,0,0); Margin = Padding.Empty; }
-}
 [DataContract]
 public class DriverBackupManifest { [DataMember] public int Schema = 1; [DataMember] public List<RescueFile> Files = new List<RescueFile>(); [DataMember] public bool NoThirdPartyPackages; }
 public static class DriverBackup
@@ -150,21 +72,5 @@ public static class DriverBackup
         if ((!m.NoThirdPartyPackages && !m.Files.Any(f => f.Name.EndsWith(".inf", StringComparison.OrdinalIgnoreCase))) || !m.Files.Any(f => f.Name == "hardware-report.json")) throw new InvalidDataException("Backup is incomplete.");
         return Core.Import(Path.Combine(folder, "hardware-report.json"));
     }
-}
-// Vendor firmware routing is deliberately separate from driver installs.
-public static class VendorFirmware
-{
-    /// <summary>
-    /// Matches only one board: the product string and revision must be exact, while the
-    /// manufacturer needs only to contain "Micro-Star" in any case.
-    /// </summary>
-    public static bool ExactMsi(HardwareReport report)
-    { return report != null && (report.BoardManufacturer ?? "").IndexOf("Micro-Star", StringComparison.OrdinalIgnoreCase) >= 0 && report.BoardProduct == "PRO B650-VC WIFI (MS-7D78)" && report.BoardRevision == "1.0"; }
-    public static string Route(HardwareReport report)
-    { return ExactMsi(report) ? "MSI PRO B650-VC WIFI · revision 1.0\nOfficial support page matched. Manufacturer route: download the exact release, then follow MSI M-FLASH instructions. Automatic release/version matching is not available."
-        : "Use a matching Windows firmware offer below, or your PC manufacturer's exact-model update procedure. Automatic vendor release matching is not configured for this model."; }
-    // This only accepts HTTPS files on MSI's official hosts.
-    public static bool MsiDownload(Uri uri)
-    { return uri != null && uri.Scheme == "https" && uri.UserInfo == "" && uri.IsDefaultPort && (uri.Host == "download.msi.com" || uri.Host == "download-2.msi.com") && uri.AbsolutePath.StartsWith("/bios/mb/", StringComparison.OrdinalIgnoreCase) && uri.AbsolutePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase); }
 }
 }
