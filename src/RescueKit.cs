@@ -105,7 +105,7 @@ namespace FenvaVio
             {
                 SafePath(folder, file.Name);
                 // The manifest may not list itself. Bytes may be at most 2147483648 (2 GiB).
-                if (file.Name.Equals("rescue-kit.json", StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(file.Sha256 ?? "", "^[A-Fa-f0-9]{64}$") || file.Bytes < 0 || file.Bytes > 2147483648L)
+                if (file.Name.Equals("rescue-kit.json", StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(file.Sha256 ?? "", "^[A-Fa-f0-9]{64}$") || file.Bytes < 0 || file.Bytes > VendorDriver.MaxDriverDownloadBytes)
                     throw new InvalidDataException("Invalid kit file record.");
             }
             return manifest;
@@ -167,7 +167,7 @@ namespace FenvaVio
                         if (code >= 300 && code < 400) { if (++redirects > 5) throw new InvalidDataException("Too many redirects."); uri = new Uri(uri, response.Headers["Location"]); continue; }
                         // An unknown length (-1) passes here; the read loop enforces the size
                         // limit. An HTML response means a page, not a package.
-                        if (code != 200 || response.ContentLength > 2147483648L || (response.ContentType ?? "").StartsWith("text/html", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The source did not return a supported package download.");
+                        if (code != 200 || response.ContentLength > VendorDriver.MaxDriverDownloadBytes || (response.ContentType ?? "").StartsWith("text/html", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The source did not return a supported package download.");
                         // CreateNew fails rather than overwrite an existing partial file.
                         using (var input = response.GetResponseStream()) using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         {
@@ -176,7 +176,7 @@ namespace FenvaVio
                             {
                                 // The 20-minute budget counts from the first request, so redirects
                                 // use it up too.
-                                total += read; if (total > 2147483648L || DateTime.UtcNow - started > TimeSpan.FromMinutes(20)) throw new InvalidDataException("Download exceeded its size or time limit.");
+                                total += read; if (total > VendorDriver.MaxDriverDownloadBytes || DateTime.UtcNow - started > TimeSpan.FromMinutes(20)) throw new InvalidDataException("Download exceeded its size or time limit.");
                                 output.Write(buffer, 0, read);
                             }
                         }
