@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization.Json;
 using System.Text;
 
 namespace FenvaVio
@@ -71,10 +72,10 @@ namespace FenvaVio
                     // Export output may be an object or an array. The first character after
                     // trimming picks the serializer.
                     if (value.StartsWith("["))
-                        sources = (WingetSource[])new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(WingetSource[])).ReadObject(stream);
+                        sources = (WingetSource[])new DataContractJsonSerializer(typeof(WingetSource[])).ReadObject(stream);
                     else
                     {
-                        var source = (WingetSource)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(WingetSource)).ReadObject(stream);
+                        var source = (WingetSource)new DataContractJsonSerializer(typeof(WingetSource)).ReadObject(stream);
                         return Official(source);
                     }
                     // An array with two or more sources is rejected even when its first entry is

@@ -122,7 +122,7 @@ namespace FenvaVio
 
         private static void SelfTest(string output)
         {
-            var log = new System.Text.StringBuilder();
+            var log = new StringBuilder();
             // The first failing check throws and aborts the run, so the output file is written
             // only when every check passes.
             Action<bool, string> check = (ok, name) => { if (!ok) throw new Exception("FAIL: " + name); log.AppendLine("PASS: " + name); };

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.X509Certificates;
 
@@ -8,68 +9,68 @@ namespace FenvaVio
     /// One catalog entry. With no Name set on DataMemberAttribute, each JSON key is the field name
     /// exactly, so renaming a field breaks reading existing catalogs.
     /// </summary>
-    [System.Runtime.Serialization.DataContractAttribute]
+    [DataContract]
     public class VendorPackage
     {
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string Id;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string Title;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string Publisher;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string Architecture;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string Url;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string Sha256;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string BoardProduct;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string BoardManufacturer;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string BoardRevision;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string SystemManufacturer;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string SystemModel;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string TermsUrl;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string TermsLabel;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string InstallKind;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string InstallerPath;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string ExpectedSigner;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string ExpectedCatalogSigner;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string InstallNote;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string PreferredInfPath;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string InnerArchivePath;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string LicenseEntryName;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string[] HardwareIds;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string[] CompanionInfNames;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string[] MachineTypes;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public string[] SystemModels;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public bool MissingOnly;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public bool AllowWin10InfOnWin11;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public int[] SupportedWindowsBuilds;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public int MinWindowsBuild;
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public int MaxWindowsBuild;
     }
 
@@ -77,18 +78,18 @@ namespace FenvaVio
     /// Root object of the catalog JSON. Only members marked DataMemberAttribute are read or
     /// written.
     /// </summary>
-    [System.Runtime.Serialization.DataContractAttribute]
+    [DataContract]
     public class VendorCatalogData
     {
         /// <summary>
         /// Stays 0 when the JSON has no Schema key.
         /// </summary>
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public int Schema;
         /// <summary>
         /// Null, not an empty list, when the JSON has no Packages key.
         /// </summary>
-        [System.Runtime.Serialization.DataMemberAttribute]
+        [DataMember]
         public List<VendorPackage> Packages;
     }
 }

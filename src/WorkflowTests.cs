@@ -68,7 +68,7 @@ namespace FenvaVio
             // The same action appears twice, which makes two offers for one device. An ambiguous
             // selection must throw instead of picking one.
             check(Throws(() => DriverPlanner.Selected(new[] { plan[0], plan[0] })), "Two offers for one device require explicit choice");
-            check(Throws(() => { var firmwarePackage = new List<DriverUpdate> { firmware }; Core.ApplyUpdates(firmwarePackage, true, 0, s => { }); }), "Core rejects firmware before attempting any installation");
+            check(Throws(() => Core.ApplyUpdates(new List<DriverUpdate> { firmware }, true, 0, s => { })), "Core rejects firmware before attempting any installation");
             try
             {
                 // Each scenario calls Use again to get a fresh session. Counters and failure codes
