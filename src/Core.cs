@@ -16,7 +16,7 @@ namespace FenvaVio {
         /// Missing or unreadable properties become an empty string, so the callers can work with
         /// lengths and joins without null checks.
         /// </summary>
-        static string S(ManagementBaseObject o, string p) { try { return Convert.ToString(o[p]); } catch { return ""; } }
+        static string Property(ManagementBaseObject o, string p) { try { return Convert.ToString(o[p]); } catch { return ""; } }
         static IEnumerable<ManagementObject> Query(string query) {
             using (var s = new ManagementObjectSearcher(@"root\cimv2", query)) { s.Options.Timeout = TimeSpan.FromSeconds(45); using (var c = s.Get()) foreach (ManagementObject o in c) yield return o; }
         }
@@ -33,27 +33,27 @@ namespace FenvaVio {
         }
         public static HardwareReport Scan() {
             var r = new HardwareReport { CreatedUtc = DateTime.UtcNow.ToString("o") };
-            foreach (ManagementObject o in Query("SELECT Caption,Version,OSArchitecture,LastBootUpTime FROM Win32_OperatingSystem")) { r.Windows = S(o, "Caption") + " (" + S(o, "Version") + ")"; r.Architecture = S(o, "OSArchitecture"); r.BootId = S(o, "LastBootUpTime"); }
-            foreach (ManagementObject o in Query("SELECT Manufacturer,Product,Version FROM Win32_BaseBoard")) { r.BoardManufacturer = S(o, "Manufacturer"); r.BoardProduct = S(o, "Product"); r.BoardRevision = S(o, "Version"); break; }
-            try { foreach (ManagementObject o in Query("SELECT SMBIOSBIOSVersion,ReleaseDate,Manufacturer FROM Win32_BIOS")) { r.BiosVersion = S(o, "SMBIOSBIOSVersion"); var d = S(o, "ReleaseDate"); r.BiosDate = d.Length >= 8 ? d.Substring(0, 4) + "-" + d.Substring(4, 2) + "-" + d.Substring(6, 2) : d; r.BiosManufacturer = S(o, "Manufacturer"); break; } }
+            foreach (ManagementObject o in Query("SELECT Caption,Version,OSArchitecture,LastBootUpTime FROM Win32_OperatingSystem")) { r.Windows = Property(o, "Caption") + " (" + Property(o, "Version") + ")"; r.Architecture = Property(o, "OSArchitecture"); r.BootId = Property(o, "LastBootUpTime"); }
+            foreach (ManagementObject o in Query("SELECT Manufacturer,Product,Version FROM Win32_BaseBoard")) { r.BoardManufacturer = Property(o, "Manufacturer"); r.BoardProduct = Property(o, "Product"); r.BoardRevision = Property(o, "Version"); break; }
+            try { foreach (ManagementObject o in Query("SELECT SMBIOSBIOSVersion,ReleaseDate,Manufacturer FROM Win32_BIOS")) { r.BiosVersion = Property(o, "SMBIOSBIOSVersion"); var d = Property(o, "ReleaseDate"); r.BiosDate = d.Length >= 8 ? d.Substring(0, 4) + "-" + d.Substring(4, 2) + "-" + d.Substring(6, 2) : d; r.BiosManufacturer = Property(o, "Manufacturer"); break; } }
             catch (Exception ex) { r.Warnings.Add("BIOS details unavailable: " + ex.Message); }
-            foreach (ManagementObject o in Query("SELECT Manufacturer,Model FROM Win32_ComputerSystem")) { r.SystemManufacturer = S(o, "Manufacturer"); r.SystemModel = S(o, "Model"); }
-            try { foreach (ManagementObject o in Query("SELECT Name FROM Win32_ComputerSystemProduct")) { r.SystemProductName = S(o, "Name"); break; } }
+            foreach (ManagementObject o in Query("SELECT Manufacturer,Model FROM Win32_ComputerSystem")) { r.SystemManufacturer = Property(o, "Manufacturer"); r.SystemModel = Property(o, "Model"); }
+            try { foreach (ManagementObject o in Query("SELECT Name FROM Win32_ComputerSystemProduct")) { r.SystemProductName = Property(o, "Name"); break; } }
             catch (Exception ex) { r.Warnings.Add("PC product code unavailable: " + ex.Message); }
-            foreach (ManagementObject o in Query("SELECT Name FROM Win32_Processor")) { r.Cpu = S(o, "Name"); break; }
+            foreach (ManagementObject o in Query("SELECT Name FROM Win32_Processor")) { r.Cpu = Property(o, "Name"); break; }
             var drivers = new Dictionary<string, Device>(StringComparer.OrdinalIgnoreCase);
             // DriverDate is a WMI datetime such as "20230115000000.******+000". Its first eight
             // digits become "2023-01-15". Shorter values are kept unchanged.
-            try { foreach (ManagementObject o in Query("SELECT DeviceID,DriverVersion,DriverDate,DriverProviderName,InfName FROM Win32_PnPSignedDriver")) { var d = new Device { Version = S(o, "DriverVersion"), Provider = S(o, "DriverProviderName"), Inf = S(o, "InfName"), DriverDate = S(o, "DriverDate") }; if (d.DriverDate.Length >= 8) d.DriverDate = d.DriverDate.Substring(0, 4) + "-" + d.DriverDate.Substring(4, 2) + "-" + d.DriverDate.Substring(6, 2); drivers[S(o, "DeviceID")] = d; } }
+            try { foreach (ManagementObject o in Query("SELECT DeviceID,DriverVersion,DriverDate,DriverProviderName,InfName FROM Win32_PnPSignedDriver")) { var d = new Device { Version = Property(o, "DriverVersion"), Provider = Property(o, "DriverProviderName"), Inf = Property(o, "InfName"), DriverDate = Property(o, "DriverDate") }; if (d.DriverDate.Length >= 8) d.DriverDate = d.DriverDate.Substring(0, 4) + "-" + d.DriverDate.Substring(4, 2) + "-" + d.DriverDate.Substring(6, 2); drivers[Property(o, "DeviceID")] = d; } }
             catch (Exception ex) { r.Warnings.Add("Driver metadata unavailable: " + ex.Message); }
             foreach (ManagementObject o in Query("SELECT Name,Manufacturer,PNPDeviceID,PNPClass,HardwareID,CompatibleID,ConfigManagerErrorCode,Present FROM Win32_PnPEntity WHERE Present = TRUE")) {
                 // The signed-driver rows are keyed by instance ID, ignoring case. A device that
                 // has no driver row starts from an empty Device.
-                var id = S(o, "PNPDeviceID"); Device d; if (!drivers.TryGetValue(id, out d)) d = new Device();
-                d.Name = S(o, "Name"); if (string.IsNullOrWhiteSpace(d.Name)) d.Name = "Unknown device"; d.InstanceId = id; d.Manufacturer = S(o, "Manufacturer");
+                var id = Property(o, "PNPDeviceID"); Device d; if (!drivers.TryGetValue(id, out d)) d = new Device();
+                d.Name = Property(o, "Name"); if (string.IsNullOrWhiteSpace(d.Name)) d.Name = "Unknown device"; d.InstanceId = id; d.Manufacturer = Property(o, "Manufacturer");
                 d.HardwareIds = o["HardwareID"] as string[] ?? new string[0]; var comp = o["CompatibleID"] as string[] ?? new string[0]; d.CompatibleIds = comp;
-                d.Category = Category(S(o, "PNPClass"), d.Name, d.HardwareIds.Concat(comp).ToArray());
-                int code; d.ProblemCode = int.TryParse(S(o, "ConfigManagerErrorCode"), out code) ? code : -1; r.Devices.Add(d);
+                d.Category = Category(Property(o, "PNPClass"), d.Name, d.HardwareIds.Concat(comp).ToArray());
+                int code; d.ProblemCode = int.TryParse(Property(o, "ConfigManagerErrorCode"), out code) ? code : -1; r.Devices.Add(d);
             }
             // Devices with a problem code sort first (true comes before false in descending
             // order), then by category and name. A problem code of -1, meaning unparsable, also

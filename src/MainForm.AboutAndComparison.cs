@@ -31,10 +31,10 @@ namespace FenvaVio {
             bar.Controls.Add(automatic);
             // Binds the parameterless overload, so this button always runs a manual check with
             // message boxes.
-            bar.Controls.Add(B("Check now", CheckAppUpdates));
-            bar.Controls.Add(B("Product & privacy notices", ShowLegalNotices));
+            bar.Controls.Add(ActionButton("Check now", CheckAppUpdates));
+            bar.Controls.Add(ActionButton("Product & privacy notices", ShowLegalNotices));
             // The exported text is the one the notices dialog shows, LegalContent.Text.
-            bar.Controls.Add(B("Export legal notice", () => {
+            bar.Controls.Add(ActionButton("Export legal notice", () => {
                 // Nothing is written when the dialog is cancelled. An existing file at the chosen
                 // path is replaced.
                 using (var d = new SaveFileDialog { Filter = "Text|*.txt", FileName = "FenvaVio-License-and-Privacy.txt" })

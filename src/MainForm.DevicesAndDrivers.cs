@@ -52,9 +52,9 @@ public partial class MainForm : Form {
     details.BackColor=Color.FromArgb(247,249,251); details.BorderStyle=BorderStyle.FixedSingle; data.Controls.Add(details,0,3);
     grid.Controls.Add(data,0,1);
     var actions=Bar();
-    actions.Controls.Add(B("Vendor downloads",delegate { Vendor(false); }));
-    actions.Controls.Add(B("PC / board support",delegate { Vendor(true); }));
-    actions.Controls.Add(B("Microsoft Catalog",delegate {
+    actions.Controls.Add(ActionButton("Vendor downloads",delegate { Vendor(false); }));
+    actions.Controls.Add(ActionButton("PC / board support",delegate { Vendor(true); }));
+    actions.Controls.Add(ActionButton("Microsoft Catalog",delegate {
       Device d=SelectedDevice(); if(d==null)return;
       // Only the first hardware ID is searched, which is normally the most specific one. A device
       // with no IDs is stopped here with a message.
@@ -64,7 +64,7 @@ public partial class MainForm : Form {
     }));
     // Copies every hardware ID, then the instance ID on the last line. A device with no IDs yields
     // only the instance ID.
-    actions.Controls.Add(B("Copy IDs",delegate { Device d=SelectedDevice(); if(d!=null) Clipboard.SetText(string.Join(Environment.NewLine,d.HardwareIds??new string[0])+Environment.NewLine+d.InstanceId); }));
+    actions.Controls.Add(ActionButton("Copy IDs",delegate { Device d=SelectedDevice(); if(d!=null) Clipboard.SetText(string.Join(Environment.NewLine,d.HardwareIds??new string[0])+Environment.NewLine+d.InstanceId); }));
     grid.Controls.Add(actions,0,2);
   }
   private void UpdateTab() {
@@ -103,11 +103,11 @@ public partial class MainForm : Form {
     updates.CellValueChanged += delegate { ShowPackageDetails(); };
     grid.Controls.Add(data,0,1);
     var input=Bar();
-    input.Controls.Add(B("Check drivers",FindDrivers));
-    input.Controls.Add(B("Select Windows updates",SelectRecommended));
-    input.Controls.Add(B("Download",delegate{Apply(false);}));
-    input.Controls.Add(B("Install selected",delegate{Apply(true);}));
-    input.Controls.Add(B("Install official ZIP",SelectedDriverSource));
+    input.Controls.Add(ActionButton("Check drivers",FindDrivers));
+    input.Controls.Add(ActionButton("Select Windows updates",SelectRecommended));
+    input.Controls.Add(ActionButton("Download",delegate{Apply(false);}));
+    input.Controls.Add(ActionButton("Install selected",delegate{Apply(true);}));
+    input.Controls.Add(ActionButton("Install official ZIP",SelectedDriverSource));
     grid.Controls.Add(input,0,2);
   }
   private Panel ToolCard(string title, string description, params Button[] buttons) {
@@ -126,21 +126,21 @@ public partial class MainForm : Form {
   private void RecoveryTab() {
     var grid = Page("Offline & recovery", "No internet on the new PC? Export its report to USB, import it on a connected PC, and download the official network driver.\nBring the complete extracted package back to the target PC. Scan locally before installing.");
     var body = new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true};
-    body.Controls.Add(ToolCard("Offline rescue kit","Create a kit for this report, add exact official driver downloads, then verify the files after transfer.",B("Create kit",CreateRescueKit),B("Add download",AddRescueDownload),B("Verify kit",VerifyRescueKit)));
-    body.Controls.Add(ToolCard("Install offline drivers","Choose a complete official driver package, or process an entire folder of packages.",B("Install local INF package",InstallInf),B("Install driver folder",InstallFolder)));
-    body.Controls.Add(ToolCard("Back up your drivers","Save third-party driver packages to a USB drive. Windows inbox drivers and companion apps are not included.",B("Back up installed drivers",BackupDrivers)));
-    body.Controls.Add(ToolCard("System recovery","Create a restore point before making changes. Windows System Protection must be enabled.",B("Create restore point",ManualRestore),B("System Protection",delegate { Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"SystemPropertiesProtection.exe")); })));
+    body.Controls.Add(ToolCard("Offline rescue kit","Create a kit for this report, add exact official driver downloads, then verify the files after transfer.",ActionButton("Create kit",CreateRescueKit),ActionButton("Add download",AddRescueDownload),ActionButton("Verify kit",VerifyRescueKit)));
+    body.Controls.Add(ToolCard("Install offline drivers","Choose a complete official driver package, or process an entire folder of packages.",ActionButton("Install local INF package",InstallInf),ActionButton("Install driver folder",InstallFolder)));
+    body.Controls.Add(ToolCard("Back up your drivers","Save third-party driver packages to a USB drive. Windows inbox drivers and companion apps are not included.",ActionButton("Back up installed drivers",BackupDrivers)));
+    body.Controls.Add(ToolCard("System recovery","Create a restore point before making changes. Windows System Protection must be enabled.",ActionButton("Create restore point",ManualRestore),ActionButton("System Protection",delegate { Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"SystemPropertiesProtection.exe")); })));
     // Cards are resized only after layoutReady is set. The width never drops below 200, and 28
     // pixels are left free for the scrollbar and margins.
     body.SizeChanged += delegate { if(layoutReady) foreach(Control control in body.Controls) control.Width=Math.Max(200,body.ClientSize.Width-28); };
     grid.Controls.Add(body,0,1);
-    FlowLayoutPanel actions=Bar(); actions.Controls.Add(B("Export report to USB…",Export)); actions.Controls.Add(B("Import report from USB…",Import)); actions.Controls.Add(B("Compare earlier report",CompareSnapshot)); grid.Controls.Add(actions,0,2);
+    FlowLayoutPanel actions=Bar(); actions.Controls.Add(ActionButton("Export report to USB…",Export)); actions.Controls.Add(ActionButton("Import report from USB…",Import)); actions.Controls.Add(ActionButton("Compare earlier report",CompareSnapshot)); grid.Controls.Add(actions,0,2);
   }
   private void ActivityTab() {
     var grid = Page("Activity", "Operation results and Windows error codes appear here. Installation results are recorded per package.\nNothing is automatically sent to FenvaVio or a third-party service.");
     logBox.Multiline=true; logBox.ReadOnly=true; logBox.Dock=DockStyle.Fill; logBox.ScrollBars=ScrollBars.Both; logBox.WordWrap=false; logBox.Font=new Font("Consolas",10); logBox.BackColor=Color.FromArgb(247,249,251);
     grid.Controls.Add(logBox,0,1); FlowLayoutPanel bar=Bar();
-    bar.Controls.Add(B("Save activity log",delegate { SaveFileDialog d=new SaveFileDialog{Filter="Text log|*.txt",FileName="FenvaVio-activity.txt"}; try { if(d.ShowDialog(this)==DialogResult.OK) File.WriteAllText(d.FileName,logBox.Text); } finally { if(d!=null) d.Dispose(); } }));
+    bar.Controls.Add(ActionButton("Save activity log",delegate { using(var d=new SaveFileDialog{Filter="Text log|*.txt",FileName="FenvaVio-activity.txt"}) { if(d.ShowDialog(this)==DialogResult.OK) File.WriteAllText(d.FileName,logBox.Text); } }));
     grid.Controls.Add(bar,0,2);
   }
   /// <summary>
@@ -245,7 +245,7 @@ public partial class MainForm : Form {
   }
   private Device SelectedDevice()=>devices.CurrentRow==null?null:devices.CurrentRow.Tag as Device;
   private void ShowDetails() { Device d=SelectedDevice(); details.Text=d==null?"Select a device.":d.Name+" · "+d.Manufacturer+"\r\nProvider: "+d.Provider+" | Version: "+d.Version+" | Date: "+d.DriverDate+" | INF: "+d.Inf+" | Problem code: "+d.ProblemCode+"\r\nHardware IDs: "+string.Join("; ",d.HardwareIds??new string[0])+"\r\nInstance: "+d.InstanceId; }
-  private void Export() { if(report==null){MessageBox.Show(this,"Scan a PC first.");return;} SaveFileDialog d=new SaveFileDialog{Filter="Hardware report|*.json",FileName="FenvaVio-hardware.json"}; try { if(d.ShowDialog(this)==DialogResult.OK) { Core.Export(report,d.FileName); Log("Hardware report exported: "+d.FileName); } } finally { if(d!=null) d.Dispose(); } }
-  private void Import() { OpenFileDialog d=new OpenFileDialog{Filter="Hardware report|*.json"}; try { if(d.ShowDialog(this)==DialogResult.OK) SetReport(Core.Import(d.FileName),true); } finally { if(d!=null) d.Dispose(); } }
+  private void Export() { if(report==null){MessageBox.Show(this,"Scan a PC first.");return;} using(var d=new SaveFileDialog{Filter="Hardware report|*.json",FileName="FenvaVio-hardware.json"}) { if(d.ShowDialog(this)==DialogResult.OK) { Core.Export(report,d.FileName); Log("Hardware report exported: "+d.FileName); } } }
+  private void Import() { using(var d=new OpenFileDialog{Filter="Hardware report|*.json"}) { if(d.ShowDialog(this)==DialogResult.OK) SetReport(Core.Import(d.FileName),true); } }
 }
 }

@@ -10,12 +10,12 @@ public partial class MainForm:Form{
   Grid(historyGrid);historyGrid.ReadOnly=true;Column(historyGrid,"Started (UTC)",25);Column(historyGrid,"Operation",40);Column(historyGrid,"Outcome",35);
   historyGrid.SelectionChanged+=(s,e)=>ShowHistoryDetails();split.Controls.Add(historyGrid,0,0);
   historyDetails.Text="Change history appears after a driver, firmware or app update is attempted.";historyDetails.BorderStyle=BorderStyle.None;historyDetails.Dock=DockStyle.Fill;historyDetails.Multiline=true;historyDetails.ReadOnly=true;historyDetails.ScrollBars=ScrollBars.Vertical;split.Controls.Add(historyDetails,0,1);page.Controls.Add(split,0,1);
-  var bar=Bar();bar.Controls.Add(B("Refresh",LoadHistory));
+  var bar=Bar();bar.Controls.Add(ActionButton("Refresh",LoadHistory));
   // Exports exactly what the details pane currently shows, which is only the selected entry.
-  bar.Controls.Add(B("Export details",()=>{using(var d=new SaveFileDialog{Filter="Text log|*.txt",FileName="FenvaVio-history.txt"})if(d.ShowDialog(this)==DialogResult.OK)System.IO.File.WriteAllText(d.FileName,historyDetails.Text);}));
+  bar.Controls.Add(ActionButton("Export details",()=>{using(var d=new SaveFileDialog{Filter="Text log|*.txt",FileName="FenvaVio-history.txt"})if(d.ShowDialog(this)==DialogResult.OK)System.IO.File.WriteAllText(d.FileName,historyDetails.Text);}));
   // Clears only FenvaVio's saved records and reloads the grid; installed updates are not
   // touched.
-  bar.Controls.Add(B("Clear history",()=>{if(Confirm("Delete FenvaVio's saved change history and its before/after reports? This does not undo any installed updates."))
+  bar.Controls.Add(ActionButton("Clear history",()=>{if(Confirm("Delete FenvaVio's saved change history and its before/after reports? This does not undo any installed updates."))
   {history.Clear();LoadHistory();}}));page.Controls.Add(bar,0,2);
  }
  /// <summary>
@@ -61,7 +61,7 @@ public partial class MainForm:Form{
   foreach(var a in AppPackages.Catalog){var r=appGrid.Rows[appGrid.Rows.Add(a.Name,a.Id)];r.Tag=a;}
   appGrid.SelectionChanged+=(s,e)=>appDetails.Text="Choose Check version to see whether it is installed, or Review install or update to verify the Microsoft package.";split.Controls.Add(appGrid,0,0);
   appDetails.Text="Select an app above. FenvaVio will show what it found before anything is installed.";appDetails.BorderStyle=BorderStyle.None;appDetails.Dock=DockStyle.Fill;appDetails.Multiline=true;appDetails.ReadOnly=true;appDetails.ScrollBars=ScrollBars.Both;appDetails.WordWrap=false;appDetails.Font=new Font("Consolas",10F);split.Controls.Add(appDetails,0,1);page.Controls.Add(split,0,1);
-  var bar=Bar();bar.Controls.Add(B("Check version",()=>CheckOptionalApp(false)));bar.Controls.Add(B("Review install or update",()=>CheckOptionalApp(true)));bar.Controls.Add(B("Publisher page",()=>{var a=SelectedApp();if(a!=null)Open(a.Url);}));page.Controls.Add(bar,0,2);}
+  var bar=Bar();bar.Controls.Add(ActionButton("Check version",()=>CheckOptionalApp(false)));bar.Controls.Add(ActionButton("Review install or update",()=>CheckOptionalApp(true)));bar.Controls.Add(ActionButton("Publisher page",()=>{var a=SelectedApp();if(a!=null)Open(a.Url);}));page.Controls.Add(bar,0,2);}
  OptionalApp SelectedApp(){return appGrid.CurrentRow==null?null:appGrid.CurrentRow.Tag as OptionalApp;}
  void CheckOptionalApp(bool update){if(!Local())return;var app=SelectedApp();if(app==null)return;string result="";
   // Review mode shows package details and then opens the confirmation dialog through BeginInvoke,
@@ -73,7 +73,7 @@ public partial class MainForm:Form{
    ShowIcon=true,Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath)};
   var page=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Margin=Padding.Empty,Padding=Padding.Empty};page.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,340));page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
   var brand=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(24,29,53),Padding=new Padding(28,34,28,28)};
-  var logo=new PictureBox{Image=Asset("BrandLogo"),SizeMode=PictureBoxSizeMode.Zoom,Location=new Point(28,34),Size=new Size(58,58)};brand.Controls.Add(logo);
+  brand.Controls.Add(new PictureBox{Image=Asset("BrandLogo"),SizeMode=PictureBoxSizeMode.Zoom,Location=new Point(28,34),Size=new Size(58,58)});
   brand.Controls.Add(new Label{Text="FENVAVIO",AutoSize=true,Location=new Point(28,112),Font=new Font("Segoe UI Semibold",17F),ForeColor=Color.White});
   brand.Controls.Add(new Label{Text="Verified app source",AutoSize=true,Location=new Point(28,151),Font=new Font("Segoe UI",10F),ForeColor=Color.FromArgb(183,192,220)});
   brand.Controls.Add(new Label{Text="Package\nMicrosoft WinGet\n\nAction\nInstall or update\n\nFenvaVio verifies the official Microsoft catalog before continuing.",Location=new Point(28,210),Size=new Size(220,230),Font=new Font("Segoe UI",10F),ForeColor=Color.FromArgb(220,224,240)});
@@ -116,7 +116,7 @@ public partial class MainForm:Form{
     var destination=System.IO.Path.Combine(f.SelectedPath,"FenvaVio-Rescue-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,6));
     // The report is copied to a local first, so the background work keeps the target it started
     // with even if the report field changes meanwhile.
-    var target=report;Work("Creating offline rescue kit",()=>RescueKit.Create(destination,target,System.Windows.Forms.Application.ExecutablePath),
+    var target=report;Work("Creating offline rescue kit",()=>RescueKit.Create(destination,target,Application.ExecutablePath),
      ()=>MessageBox.Show(this,"Kit created:\n\n"+destination+"\n\nIt contains FenvaVio, the target report and instructions. Add exact official driver downloads before taking it to the offline PC.","Rescue kit"));}}
  void AddRescueDownload(){
   using(var f=new FolderBrowserDialog{Description="Choose an existing FenvaVio rescue-kit folder"})
@@ -152,13 +152,13 @@ public partial class MainForm:Form{
   // The tab indexes used by the setup buttons (3, 11, 6 and 4) depend on the order in which the
   // tabs are created, so they must be updated if that order changes.
   panel.Controls.Add(GuideCard("1 · Get connected","Start with networking. If this PC is offline, create its report and rescue kit, then use a connected PC to obtain the correct network driver.",
-   B("Network drivers",()=>FindDriversWithPriority(1)),B("Offline rescue kit",()=>tabs.SelectedIndex=3)));
+   ActionButton("Network drivers",()=>FindDriversWithPriority(1)),ActionButton("Offline rescue kit",()=>tabs.SelectedIndex=3)));
   panel.Controls.Add(GuideCard("2 · Install core drivers","Review missing chipset, storage, graphics and audio drivers. Choose recommended missing-driver offers first; working-device updates remain optional.",
-   B("Check core drivers",()=>FindDriversWithPriority(2))));
+   ActionButton("Check core drivers",()=>FindDriversWithPriority(2))));
   panel.Controls.Add(GuideCard("3 · Restart and verify","Save your work and restart Windows when requested. Then scan again to inspect versions and device errors. A successful download is not an installed driver.",
-   B("Verify changes",()=>tabs.SelectedIndex=11)));
+   ActionButton("Verify changes",()=>tabs.SelectedIndex=11)));
   panel.Controls.Add(GuideCard("4 · Finish your setup","BIOS and application updates are separate choices. Review the supported BIOS method or update selected installed apps.",
-   B("BIOS updates",()=>tabs.SelectedIndex=6),B("Applications",()=>tabs.SelectedIndex=4)));}
+   ActionButton("BIOS updates",()=>tabs.SelectedIndex=6),ActionButton("Applications",()=>tabs.SelectedIndex=4)));}
  /// <summary>
  /// Only recommended actions that carry an update qualify. Stage 1 takes network drivers only.
  /// Stage 2 takes the essential categories but excludes network, so stages 1 and 2 never overlap.
@@ -172,8 +172,8 @@ public partial class MainForm:Form{
   setupSummary.Text=(imported?"Imported PC report":"This PC")+" · "+report.BoardProduct+"\n"
   +report.Devices.Count(d=>d.ProblemCode==28)+" missing driver(s) · "+report.Devices.Count(d=>d.ProblemCode!=0&&d.ProblemCode!=28)+" other device issue(s).";}
  void RecoveryGuideTab(){var page=Page("Recovery","Protect driver packages before installation. Personal files and BIOS firmware need different recovery methods.");var panel=GuidedBody(page);
-  panel.Controls.Add(GuideCard("Before a driver change","FenvaVio will export and hash-check a third-party driver backup before its driver-install actions. If backup preparation fails, the install is stopped. Restore-point creation is also attempted.",B("Create backup now",BackupDrivers)));
-  panel.Controls.Add(GuideCard("Restore a driver backup","Choose a FenvaVio backup, verify its saved file hashes and model, then let Windows process its matching drivers. Windows may keep a higher-ranked installed driver; this is not a forced downgrade.",B("Verify and restore",RestoreBackup)));
-  panel.Controls.Add(GuideCard("Roll back a troublesome driver","Windows Device Manager may offer Roll Back Driver for a selected device when its previous package is retained. Open the device's Properties, select Driver, and use Roll Back Driver if available.",B("Open Device Manager",()=>Open("devmgmt.msc"))));
-  panel.Controls.Add(GuideCard("System recovery","Open Windows System Protection to review restore points. Restoring driver packages or Windows cannot undo a BIOS flash. Follow the manufacturer's firmware-recovery procedure for BIOS problems.",B("System Protection",()=>Open("SystemPropertiesProtection.exe"))));}
+  panel.Controls.Add(GuideCard("Before a driver change","FenvaVio will export and hash-check a third-party driver backup before its driver-install actions. If backup preparation fails, the install is stopped. Restore-point creation is also attempted.",ActionButton("Create backup now",BackupDrivers)));
+  panel.Controls.Add(GuideCard("Restore a driver backup","Choose a FenvaVio backup, verify its saved file hashes and model, then let Windows process its matching drivers. Windows may keep a higher-ranked installed driver; this is not a forced downgrade.",ActionButton("Verify and restore",RestoreBackup)));
+  panel.Controls.Add(GuideCard("Roll back a troublesome driver","Windows Device Manager may offer Roll Back Driver for a selected device when its previous package is retained. Open the device's Properties, select Driver, and use Roll Back Driver if available.",ActionButton("Open Device Manager",()=>Open("devmgmt.msc"))));
+  panel.Controls.Add(GuideCard("System recovery","Open Windows System Protection to review restore points. Restoring driver packages or Windows cannot undo a BIOS flash. Follow the manufacturer's firmware-recovery procedure for BIOS problems.",ActionButton("System Protection",()=>Open("SystemPropertiesProtection.exe"))));}
 }}

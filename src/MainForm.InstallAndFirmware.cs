@@ -332,9 +332,9 @@ namespace FenvaVio
             body.Controls.Add(firmwareGrid, 0, 2); body.Controls.Add(firmwareStatus, 0, 3);
             page.Controls.Add(body, 0, 1);
             var bar = Bar();
-            bar.Controls.Add(B("Manufacturer BIOS update", VendorBiosGuide));
-            bar.Controls.Add(B("Stage selected firmware", StageSelectedFirmware));
-            bar.Controls.Add(B("BIOS technical details", BiosAdvanced));
+            bar.Controls.Add(ActionButton("Manufacturer BIOS update", VendorBiosGuide));
+            bar.Controls.Add(ActionButton("Stage selected firmware", StageSelectedFirmware));
+            bar.Controls.Add(ActionButton("BIOS technical details", BiosAdvanced));
             page.Controls.Add(bar, 0, 2);
         }
 

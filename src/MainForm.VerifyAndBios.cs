@@ -20,8 +20,8 @@ namespace FenvaVio
             verificationDetails.WordWrap = true; verificationDetails.ScrollBars = ScrollBars.Vertical; verificationDetails.BorderStyle = BorderStyle.None;
             verificationDetails.Text = "Choose Verify this PC to compare current hardware with the most recent saved change attempt.";
             page.Controls.Add(verificationDetails, 0, 1);
-            var buttons = Bar(); buttons.Controls.Add(B("Verify this PC", VerifyChanges));
-            buttons.Controls.Add(B("Open history", delegate { tabs.SelectedIndex = 8; }));
+            var buttons = Bar(); buttons.Controls.Add(ActionButton("Verify this PC", VerifyChanges));
+            buttons.Controls.Add(ActionButton("Open history", delegate { tabs.SelectedIndex = 8; }));
             page.Controls.Add(buttons, 0, 2);
         }
 
@@ -111,13 +111,13 @@ namespace FenvaVio
                 body.SizeChanged += delegate { fit(); }; body.ControlAdded += delegate { fit(); };
                 body.Controls.Add(new WrapText { Text = report.BoardProduct + "\nInstalled BIOS: " + report.BiosVersion, Font = new Font("Segoe UI Semibold", 16f) });
                 body.Controls.Add(new WrapText { Text = "1 · Choose the exact release\nOpen the official support page. Confirm the PC or board model and physical revision, read release notes and required intermediate versions. A newer date alone does not prove you need the update." });
-                body.Controls.Add(B("Open official support", delegate { var u = Core.BoardUrl(report); if (u != "") Open(u); else MessageBox.Show(dialog, "No verified support link is mapped for this model."); }));
+                body.Controls.Add(ActionButton("Open official support", delegate { var u = Core.BoardUrl(report); if (u != "") Open(u); else MessageBox.Show(dialog, "No verified support link is mapped for this model."); }));
                 body.Controls.Add(new WrapText { Text = "2 · Download and prepare\nFor the matched MSI revision, FenvaVio can save a direct official BIOS ZIP into a preparation kit. Release compatibility still requires your confirmation on MSI's page. Extract to a separate folder and follow MSI's USB instructions." });
                 // The download button is enabled only for the exact MSI model and revision; for
                 // any other board the guide is shown but nothing can be fetched.
-                Button download = B("Prepare MSI BIOS download", DownloadVendorBios); download.Enabled = VendorFirmware.ExactMsi(report); body.Controls.Add(download);
+                Button download = ActionButton("Prepare MSI BIOS download", DownloadVendorBios); download.Enabled = VendorFirmware.ExactMsi(report); body.Controls.Add(download);
                 body.Controls.Add(new WrapText { Text = "3 · Install with the supported method\nFor MSI M-FLASH, restart into BIOS and follow MSI's instructions to select the exact file. Keep stable power and do not interrupt flashing. FenvaVio does not silently flash an arbitrary vendor file or force a downgrade." });
-                body.Controls.Add(B("Read MSI M-FLASH guide", delegate { Open("https://www.msi.com/support/technical_details/MB_BIOS_Update"); }));
+                body.Controls.Add(ActionButton("Read MSI M-FLASH guide", delegate { Open("https://www.msi.com/support/technical_details/MB_BIOS_Update"); }));
                 body.Controls.Add(new WrapText { Text = "4 · Verify after restart\nOpen FenvaVio, refresh the PC report, and compare the BIOS version with the intended release. Keep your recovery key and backups accessible." });
                 dialog.Controls.Add(body); theme.Apply(dialog, theme.Light, false); dialog.ShowDialog(this);
             }
@@ -165,7 +165,7 @@ namespace FenvaVio
                 biosDetails.Dock=DockStyle.Fill; biosDetails.ReadOnly=true; biosDetails.Multiline=true; biosDetails.ScrollBars=ScrollBars.Vertical; layout.Controls.Add(biosDetails,0,0);
                 // biosDetails is a form-level control. It is taken out of the layout before the
                 // dialog is disposed so that it survives and can be shown again next time.
-                var bar=new AutoBar(); bar.Controls.Add(B("Check readiness",FirmwareReadiness)); bar.Controls.Add(B("Hash a file",HashFirmware)); layout.Controls.Add(bar,0,1); dialog.Controls.Add(layout); dialog.FormClosing += delegate { layout.Controls.Remove(biosDetails); }; theme.Apply(dialog, theme.Light, false); dialog.ShowDialog(this);
+                var bar=new AutoBar(); bar.Controls.Add(ActionButton("Check readiness",FirmwareReadiness)); bar.Controls.Add(ActionButton("Hash a file",HashFirmware)); layout.Controls.Add(bar,0,1); dialog.Controls.Add(layout); dialog.FormClosing += delegate { layout.Controls.Remove(biosDetails); }; theme.Apply(dialog, theme.Light, false); dialog.ShowDialog(this);
             }
         }
 

@@ -153,10 +153,10 @@ namespace FenvaVio
                 "Protect your drivers and recover from a problem.",
                 "Observe version changes and device status." };
             tabs.SelectedIndexChanged += delegate {
-                for (int border = 0; border < navigation.Count; border++) {
-                    navigation[border].BackColor = (int)navigation[border].Tag == tabs.SelectedIndex
+                for (int i = 0; i < navigation.Count; i++) {
+                    navigation[i].BackColor = (int)navigation[i].Tag == tabs.SelectedIndex
                         ? Color.FromArgb(48, 55, 86) : Color.FromArgb(8, 11, 17);
-                    navigation[border].ForeColor = (int)navigation[border].Tag == tabs.SelectedIndex
+                    navigation[i].ForeColor = (int)navigation[i].Tag == tabs.SelectedIndex
                         ? Color.White : Color.FromArgb(167, 180, 204);
                 }
                 // Navigation colors were just rewritten by hand, so once theming is live, the
@@ -204,7 +204,7 @@ namespace FenvaVio
             overview.Text = "Scan this PC to identify the motherboard, processor and connected devices.\nHardware reports stay local. Online checks contact Windows Update.";
             main.Controls.Add(overview, 0, 1);
             FlowLayoutPanel bar = Bar();
-            bar.Controls.Add(B("Refresh PC", () => Scan()));
+            bar.Controls.Add(ActionButton("Refresh PC", () => Scan()));
             main.Controls.Add(bar, 0, 2);
             tabs.Dock = DockStyle.Fill;
             tabs.Padding = new Point(18, 8);
@@ -253,7 +253,7 @@ namespace FenvaVio
                     autoAppCheck.Start();
                 }
             };
-            themeButton = B("Light mode", ToggleTheme);
+            themeButton = ActionButton("Light mode", ToggleTheme);
             bar.Controls.Add(themeButton);
             // ApplyTheme gives the base dark colors to controls built with light defaults.
             // theme.Apply then picks the saved mode. Demo mode always starts dark.
@@ -321,14 +321,14 @@ namespace FenvaVio
             // One button for the next logical step. With an imported report, it goes to Offline
             // tools (page 3). After an online check, it goes to Drivers (page 1). Otherwise, it
             // starts the driver search.
-            nextButton = B("Check updates", delegate {
+            nextButton = ActionButton("Check updates", delegate {
                 if (imported) tabs.SelectedIndex = 3;
                 else if (checkedUpdates) tabs.SelectedIndex = 1; else FindDrivers();
             });
             nextButton.BackColor = accent; nextButton.ForeColor = Color.White;
             body.Controls.Add(nextButton);
             FlowLayoutPanel bar = Bar();
-            bar.Controls.Add(B("Start new-PC setup", () => tabs.SelectedIndex = 9));
+            bar.Controls.Add(ActionButton("Start new-PC setup", () => tabs.SelectedIndex = 9));
             page.Controls.Add(bar, 0, 2);
         }
         void UpdateHome() {
@@ -360,7 +360,7 @@ namespace FenvaVio
         /// Every action button funnels exceptions into Error, so a failing handler never escapes to
         /// the message loop. Buttons are tracked in actions until they are disposed.
         /// </summary>
-        Button B(string text, Action click) {
+        Button ActionButton(string text, Action click) {
             ModernButton b = new ModernButton { Text = text, AutoSize = true, Height = 36,
                 MinimumSize = new Size(90, 34), FlatStyle = FlatStyle.Flat,
                 BackColor = Color.White, ForeColor = ink, Margin = new Padding(0, 0, 8, 3),
