@@ -193,7 +193,7 @@ namespace FenvaVio
         /// </summary>
         bool BeforeInstall()
         {
-            if (!Core.Restore(Log)) Log("No restore point was created. The verified driver backup still protects this change.");
+            if (!Core.CreateRestorePoint(Log)) Log("No restore point was created. The verified driver backup still protects this change.");
             return PrepareDriverBackup();
         }
 
@@ -313,10 +313,10 @@ namespace FenvaVio
             }
         }
 
-        void ManualRestore()
+        void CreateRestorePoint()
         {
             if (!Local() || !Admin()) return;
-            Work("Creating restore point", delegate { if (!Core.Restore(Log)) throw new InvalidOperationException("No restore point was created. See Activity."); });
+            Work("Creating restore point", delegate { if (!Core.CreateRestorePoint(Log)) throw new InvalidOperationException("No restore point was created. See Activity."); });
         }
 
         void BiosTab()

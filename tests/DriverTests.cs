@@ -127,7 +127,7 @@ namespace FenvaVio.Tests
         public void CreateRestorePointRecordsOne()
         {
             Pc();
-            OnWindow(form => Do(form, () => Call(form, "ManualRestore")));
+            OnWindow(form => Do(form, () => Call(form, "CreateRestorePoint")));
             Assert.Contains("\"Description\": \"FenvaVio - before driver changes\"", Harness.Machine());
         }
     
